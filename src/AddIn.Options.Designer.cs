@@ -147,6 +147,7 @@ namespace SolraTor
             this._authenticateSenderCheck.TabIndex = 1;
             this._authenticateSenderCheck.Text = "Authenticate Sender";
             this._authenticateSenderCheck.UseVisualStyleBackColor = true;
+            this._authenticateSenderCheck.CheckedChanged += new System.EventHandler(this._authenticateSenderCheck_CheckedChanged);
             // 
             // lstAccounts
             // 

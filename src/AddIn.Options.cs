@@ -1,6 +1,6 @@
 using System.Windows.Forms;
-using BrineZa.Client.Config;
-using BrineZa.Client;
+using OathMail.Client.Config;
+using OathMail.Client;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +12,7 @@ namespace SolraTor
     {
         private bool _isCheckInternal = false;
 
-        private BrineZa.Client.AuthenticateSenderEnum _authenticateSender;
+        private OathMail.Client.AuthenticateSenderEnum _authenticateSender;
 
         private bool errShown = false;
 
@@ -408,15 +408,21 @@ namespace SolraTor
         private void _noActionCheck_CheckedChanged(object sender, EventArgs e)
         {
             if (_isCheckInternal) return;
-            _authenticateSender = BrineZa.Client.AuthenticateSenderEnum.NoAction;
+            _authenticateSender = OathMail.Client.AuthenticateSenderEnum.NoAction;
             UpdateUntrustedMessage();
         }
 
         private void _move2SpamCheck_CheckedChanged(object sender, EventArgs e)
         {
             if (_isCheckInternal) return;
-            _authenticateSender = BrineZa.Client.AuthenticateSenderEnum.Move2Spam;
+            _authenticateSender = OathMail.Client.AuthenticateSenderEnum.Move2Spam;
             UpdateUntrustedMessage();
+        }
+
+        private void _authenticateSenderCheck_CheckedChanged(object sender, EventArgs e)
+        {
+            if (_authenticateSenderCheck.Checked) _move2SpamCheck_CheckedChanged(sender, e);
+            else _noActionCheck_CheckedChanged(sender, e);
         }
 
         /// <summary>
@@ -430,10 +436,12 @@ namespace SolraTor
                 _isCheckInternal = true;
                 switch (_authenticateSender)
                 {
-                    case BrineZa.Client.AuthenticateSenderEnum.NoAction:
+                    case OathMail.Client.AuthenticateSenderEnum.NoAction:
+                        _authenticateSenderCheck.Checked = false;
                         break;
 
-                    case BrineZa.Client.AuthenticateSenderEnum.Move2Spam:
+                    case OathMail.Client.AuthenticateSenderEnum.Move2Spam:
+                        _authenticateSenderCheck.Checked = true;
                         break;
                 }
             }

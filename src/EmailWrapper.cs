@@ -880,7 +880,7 @@ namespace SolraTor
             {
                 // These references were obtained in this method and are released whatever the
                 // outcome.
-                if (tv != null)
+                if (tv != null && Marshal.IsComObject(tv))
                     Marshal.ReleaseComObject(tv);
                 if (app != null && Marshal.IsComObject(app))
                     Marshal.ReleaseComObject(app);
@@ -971,7 +971,7 @@ namespace SolraTor
             }
             finally
             {
-                if (tv != null)
+                if (tv != null && Marshal.IsComObject(tv))
                     Marshal.ReleaseComObject(tv);
             }
         }

@@ -15,6 +15,14 @@ namespace SolraTor
         private Globals()
         {
         }
+
+        private static ThisAddIn _ThisAddIn;
+
+        private static Microsoft.Office.Tools.Outlook.Factory _factory;
+
+        private static ThisRibbonCollection _ThisRibbonCollection;
+
+        private static ThisFormRegionCollection _ThisFormRegionCollection;
         
         internal static ThisAddIn ThisAddIn
         {

@@ -13,6 +13,12 @@ namespace SolraTor
     [System.ComponentModel.ToolboxItemAttribute(false)]
     internal partial class InviteRegion2 : Microsoft.Office.Tools.Outlook.FormRegionBase
     {
+        public InviteRegion2(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            : base(Globals.Factory, formRegion)
+        {
+            this.InitializeComponent();
+        }
+
         /// <summary>
         /// Factory for the IPM.Note invite region. The initializing handler is empty, so it never
         /// cancels and the region is offered for every message.
@@ -54,6 +60,12 @@ namespace SolraTor
             /// Storage is supplied by the manifest rather than as raw bytes, so this path is not
             /// supported.
             /// </summary>
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            Microsoft.Office.Tools.Outlook.IFormRegion Microsoft.Office.Tools.Outlook.IFormRegionFactory.CreateFormRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            {
+                return new InviteRegion2(formRegion);
+            }
+
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
             byte[] Microsoft.Office.Tools.Outlook.IFormRegionFactory.GetFormRegionStorage(object outlookItem, Microsoft.Office.Interop.Outlook.OlFormRegionMode formRegionMode, Microsoft.Office.Interop.Outlook.OlFormRegionSize formRegionSize)
             {

@@ -1,5 +1,4 @@
 namespace SolraTor {
-    [System.ComponentModel.ToolboxItem(false)]
     partial class InviteRegion2 : Microsoft.Office.Tools.Outlook.FormRegionBase {
         private System.ComponentModel.IContainer components = null;
 
@@ -102,31 +101,5 @@ namespace SolraTor {
         private System.Windows.Forms.CheckBox chkDefPersMsg;
 
 
-        # region Form Region Factory 
-
-        [Microsoft.Office.Tools.Outlook.FormRegionMessageClass(Microsoft.Office.Tools.Outlook.FormRegionMessageClassAttribute.Note)]
-        [Microsoft.Office.Tools.Outlook.FormRegionName("SolraTor.InviteRegion2")]
-        public partial class InviteRegion2Factory {
-            // Occurs before the form region is initialized.
-            // To prevent the form region from appearing, set e.Cancel to true.
-            // Use e.OutlookItem to get a reference to the current Outlook item.
-            private void InviteRegion2Factory_FormRegionInitializing(object sender, Microsoft.Office.Tools.Outlook.FormRegionInitializingEventArgs e) {
-            }
-        }
-
-        #endregion        
-    }
-
-    partial class WindowFormRegionCollection {
-        internal InviteRegion2 InviteRegion2 {
-            get {
-                foreach(var item in this) {
-                    if (item.GetType() == typeof (InviteRegion2)) {
-                        return (InviteRegion2) item;
-                    }
-                }
-                return null;
-            }
-        }
     }
 }

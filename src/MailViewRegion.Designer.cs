@@ -1,5 +1,5 @@
 using Outlook = Microsoft.Office.Interop.Outlook;
-using BrineZa.Client.Config;
+using OathMail.Client.Config;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -8,7 +8,6 @@ using System;
 
 namespace SolraTor
 {
-    [System.ComponentModel.ToolboxItem(false)]
     internal partial class MailViewRegion : Microsoft.Office.Tools.Outlook.FormRegionBase
     {
         private System.ComponentModel.IContainer components = null;
@@ -129,9 +128,9 @@ namespace SolraTor
 
         private void MailViewRegion_FormRegionShowing(object sender, System.EventArgs e)
         {
-            string setup_path = BrineZa.Client.Config.ConfigHandler.SetupPath;
+            string setup_path = OathMail.Client.Config.ConfigHandler.SetupPath;
             Redemption.RedemptionLoader.DllLocation64Bit = setup_path.TrimEnd('\\') + "\\redemption64.dll";
-            setup_path = BrineZa.Client.Config.ConfigHandler.SetupPath;
+            setup_path = OathMail.Client.Config.ConfigHandler.SetupPath;
             Redemption.RedemptionLoader.DllLocation32Bit = setup_path.TrimEnd('\\') + "\\redemption.dll";
             
             Outlook.MailItem mail = this.OutlookItem as Outlook.MailItem;
@@ -423,7 +422,7 @@ namespace SolraTor
                     {
                         bool baseCase = ThisAddIn.NeedsProperties(mail, dictVal);
 
-                        if (BrineZa.Client.Config.ConfigHandler.GetUserProxyAction(Globals.ThisAddIn.GetSenderSMTPAddress(mail)) && baseCase)
+                        if (OathMail.Client.Config.ConfigHandler.GetUserProxyAction(Globals.ThisAddIn.GetSenderSMTPAddress(mail)) && baseCase)
                         {
                             ThisAddIn.mailInProcess.Add(dictVal, ThisAddIn.mailInProcStatus.AwaitLabel);
                             DoFormRegionShowing(mail, logFile);
@@ -453,7 +452,7 @@ namespace SolraTor
                         int tag = safeMail.GetIDsFromNames("{00020386-0000-0000-C000-000000000046}", "X-om-authkey");
                         tag |= 0x1E;
                         string authKey = safeMail[tag] as string;
-                        tag = safeMail.GetIDsFromNames("{00020386-0000-0000-C000-000000000046}", "X-om-trackingid");
+                        tag = safeMail.GetIDsFromNames("{00020386-0000-0000-C000-000000000046}", "X-om-tracking-id");
                         tag |= 0x1E;
                         string trackingId = safeMail[tag] as string;
                         tag = safeMail.GetIDsFromNames("{00020386-0000-0000-C000-000000000046}", "X-om-timestamp");
@@ -493,10 +492,10 @@ namespace SolraTor
                                     String.IsNullOrEmpty(authKey) ? "" : "***",
                                     safeMail.Item.EntryID);
 
-                        BrineZa.Client.VerifyKeyResponse response = null;
+                        OathMail.Client.VerifyKeyResponse response = null;
                         string ip = Globals.ThisAddIn.FindIP(mail, dictVal, logFile);
 
-                        response = new BrineZa.Client.OMPClient().VerifyKey(
+                        response = new OathMail.Client.OMPClient().VerifyKey(
                             mail.SendUsingAccount.SmtpAddress,
                             safeMail.SenderEmailAddress,
                             authKey,
@@ -510,10 +509,10 @@ namespace SolraTor
                             response != null ? response.Trusted.ToString() : "",
                             response != null ? response.Country : "",
                             "");
-                        if (response.Error != BrineZa.Client.VerifyKeyResponseError.server_ok)
+                        if (response.Error != OathMail.Client.VerifyKeyResponseError.NoError)
                             return;
 
-                        BrineZa.Client.Config.BrineZaServerPublicCredentials _arg_res = new BrineZa.Client.Config.BrineZaServerPublicCredentials()
+                        OathMail.Client.Config.OathMailServerPublicCredentials _arg_res = new OathMail.Client.Config.OathMailServerPublicCredentials()
                         {
                             Email = safeMail.SenderEmailAddress, // The sender now is the one who sent us back the response
                             Username = safeMail.SenderEmailAddress,
@@ -562,7 +561,7 @@ namespace SolraTor
                         }
                         mailVerified = false;
 
-                        if (_arg_res.SenderRating != BrineZa.Client.SenderRatingEnum.unknown)
+                        if (_arg_res.SenderRating != OathMail.Client.SenderRatingEnum.UNKNOWN)
                         {
                             int prop = safeMail.GetIDsFromNames(
                                 "{00020386-0000-0000-C000-000000000046}",
@@ -585,7 +584,7 @@ namespace SolraTor
 
                         if (logFile != null) logFile.WriteLine("Saving " + mail.Subject + " " + mail.EntryID);
 
-                        if (_arg_res.SenderRating != BrineZa.Client.SenderRatingEnum.unknown)
+                        if (_arg_res.SenderRating != OathMail.Client.SenderRatingEnum.UNKNOWN)
                         {
                             if (logFile != null) logFile.WriteLine("Attempting to add column values");
                             if (pictureSigned == null)
@@ -649,7 +648,7 @@ namespace SolraTor
                             attachment_i.FileName.EndsWith(".OMP.sig.bpg") ||
                             attachment_i.FileName.EndsWith(".sig.omf"))
                             {
-                                if (BrineZa.Client.Config.ConfigHandler.DoReadSignature)
+                                if (OathMail.Client.Config.ConfigHandler.DoReadSignature)
                                 {
                                     signatureBytes = attachment_i.AsArray as byte[];
                                     signatureAttachmentID = attachmentIndex;
@@ -660,7 +659,7 @@ namespace SolraTor
                             attachment_i.FileName.EndsWith(".OMP.enc.bpg") ||
                             attachment_i.FileName.EndsWith(".enc.omf"))
                             {
-                                if (BrineZa.Client.Config.ConfigHandler.DoDecrypt)
+                                if (OathMail.Client.Config.ConfigHandler.DoDecrypt)
                                 {
                                     encryptionBytes = attachment_i.AsArray as byte[];
                                     encryptionAttachmentID = (signatureAttachmentID > 0 && attachmentIndex > signatureAttachmentID) ? (attachmentIndex - 1) : attachmentIndex;
@@ -723,7 +722,7 @@ namespace SolraTor
 
                             if (trySignatureVerification)
                             {
-                                bool b_verified = new BrineZa.Client.OMPClient().VerifySignedMessage(
+                                bool b_verified = new OathMail.Client.OMPClient().VerifySignedMessage(
                                     accountAddress, 
                                     rdoMail.SenderEmailAddress, 
                                     rdoMail.Body, 
@@ -769,7 +768,7 @@ namespace SolraTor
                                 }
                                 else 
                                 {
-                                    var mailData = new BrineZa.Client.OMPClient().DecryptMessage(
+                                    var mailData = new OathMail.Client.OMPClient().DecryptMessage(
                                         accountAddress,
                                         accountAddress,
                                         encryptionBytes, 

@@ -8,12 +8,18 @@
 namespace SolraTor
 {
     using System;
-    using BrineZa.Client.Config;
+    using OathMail.Client.Config;
     using Office = Microsoft.Office.Core;
     
     [System.ComponentModel.ToolboxItemAttribute(false)]
     internal partial class MailViewRegion : Microsoft.Office.Tools.Outlook.FormRegionBase
     {
+        public MailViewRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            : base(Globals.Factory, formRegion)
+        {
+            this.InitializeComponent();
+        }
+
         /// <summary>
         /// Factory for the IPM.Note mail view region. Its initializing handler points Redemption at
         /// the DLLs in the setup folder before the region loads.
@@ -43,6 +49,12 @@ namespace SolraTor
                 {
                     return this._Manifest;
                 }
+            }
+
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            Microsoft.Office.Tools.Outlook.IFormRegion Microsoft.Office.Tools.Outlook.IFormRegionFactory.CreateFormRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            {
+                return new MailViewRegion(formRegion);
             }
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]

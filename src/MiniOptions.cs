@@ -15,7 +15,7 @@ namespace SolraTor
     {
         const string createModeText = "Select the email address with which you would like to use Sydetec, and enter and confirm a new password below. Once you have submitted your request for a Sydetec account, an email will arrive which will assist the Sydetec Outlook Plugin with the completion of the plugin setup.";
         const string setupModeText = "Select the email for which you would like to set up Sydetec (if not already selected) and enter your Sydetec password.  This is the same password you entered when you followed the link in your confirmation email.";
-        const string credDest = "https://register.sydetec.example/getcreds.php";
+        static string credDest => ConfigHandler.RegisterUrl + "getcreds.php";
 
         private bool isCreateMode;
         
@@ -158,7 +158,7 @@ namespace SolraTor
 
         private void lnkForgot_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            p = System.Diagnostics.Process.Start("https://register.sydetec.example/resetpassword.php");
+            p = System.Diagnostics.Process.Start(ConfigHandler.RegisterUrl + "resetpassword.php");
         }
 
         // Start the background process, or create a new account.
@@ -382,7 +382,7 @@ namespace SolraTor
 
                 // Registration is a two-step exchange. This GET with the escaped email returns vid
                 // and vc, and the POST below sends them back together with both passwords.
-                WebRequest webRequest = WebRequest.Create("https://register.sydetec.example/olrsvp.php?em=" + Uri.EscapeDataString(username ?? ""));
+                WebRequest webRequest = WebRequest.Create(ConfigHandler.RegisterUrl + "olrsvp.php?em=" + Uri.EscapeDataString(username ?? ""));
                 webRequest.Method = "GET";
                 webRequest.ContentType = "application/x-www-form-urlencoded";
 
@@ -406,7 +406,7 @@ namespace SolraTor
                         {
                             // second web request to complete registration
 
-                            WebRequest webRequest2 = WebRequest.Create("https://register.sydetec.example/olrsvp.php");
+                            WebRequest webRequest2 = WebRequest.Create(ConfigHandler.RegisterUrl + "olrsvp.php");
                             webRequest2.Method = "POST";
                             webRequest2.ContentType = "application/x-www-form-urlencoded";
                             // vid is inserted unescaped, unlike the other fields, so the exact

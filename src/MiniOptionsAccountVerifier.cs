@@ -35,7 +35,7 @@ namespace SolraTor
             public string vid;
         }
 
-        const string credDest = "https://register.accounts.example/getcreds.php";
+        static string credDest => ConfigHandler.RegisterUrl + "getcreds.php";
 
         public string AccessToken { get; set; }
         public string AccessSecret { get; set; }
@@ -261,7 +261,7 @@ namespace SolraTor
 
                 string user = args[0], pass = args[1];
 
-                WebRequest req = WebRequest.Create("https://register.accounts.example/olarrive.php");
+                WebRequest req = WebRequest.Create(ConfigHandler.RegisterUrl + "olarrive.php");
                 req.Method = "POST";
                 req.ContentType = "application/x-www-form-urlencoded";
 

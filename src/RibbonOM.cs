@@ -49,6 +49,20 @@ namespace SolraTor
                 "SolraTor.RibbonOM.xml");
         }
 
+        public void Ribbon_Load(IRibbonUI ribbonUI)
+        {
+            ribbon = ribbonUI;
+            ribbexp = Globals.ThisAddIn.Application.ActiveExplorer();
+            ribbexp.SelectionChange += exp_SelectionChange;
+            cCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach(System.Globalization.CultureInfo culture in System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures))
+            {
+                System.Globalization.RegionInfo region = new System.Globalization.RegionInfo(culture.Name);
+                cCodes[region.TwoLetterISORegionName] = region.EnglishName;
+            }
+            new Thread(co) { IsBackground = true }.Start();
+        }
+
         private void exp_SelectionChange()
         {
             ribbon.InvalidateControl("btnMainInvite");
@@ -1109,8 +1123,7 @@ namespace SolraTor
                         string Subject = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
                         string cc = Globals.ThisAddIn.FindHeader("x-om-country", ribbon_mail, Subject);
                         string oval;
-                        // cCodes is never assigned in this class. While it stays null, the lookup
-                        // throws and the catch below hides the message box.
+                        // cCodes is filled from the framework's region data in Ribbon_Load.
                         if(cc != null && cCodes.TryGetValue(cc, out oval)) System.Windows.Forms.MessageBox.Show("This email originated in: " + oval, "Sydetec");
                         else System.Windows.Forms.MessageBox.Show("Invalid or unknown country code.", "Sydetec");
                     }
@@ -1190,7 +1203,7 @@ namespace SolraTor
 
 
                         // Make sure we were successful in acquiring info from the client about the latest release
-                        if(crm.Error == VerifyKeyResponseError.VSUCCESS)
+                        if(crm.Error == VerifyKeyResponseError.NoError)
                         {
                             bool IsNewer = crm.IsNewer(crs);
             

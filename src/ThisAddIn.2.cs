@@ -376,7 +376,7 @@ namespace SolraTor
                                     var keyObj = FindHeader("x-om-authkey", m);
                                     if (string.IsNullOrWhiteSpace(keyObj))
                                         keyObj = "notexist";
-                                    var messageTrackingID = FindHeader("x-om-trackingid", m);
+                                    var messageTrackingID = FindHeader("x-om-tracking-id", m);
                                     var messageTimeStamp = FindHeader("x-om-timestamp", m);
 
                                     OathMail.Client.VerifyKeyResponse verifyResp = null;
@@ -510,7 +510,7 @@ namespace SolraTor
                                         // again for this message.
                                         Globals.ThisAddIn.SetHeader("x-om-authkey", ref m, "", messageID, logFile);
                                         Globals.ThisAddIn.SetHeader("x-om-timestamp", ref m, "", messageID, logFile);
-                                        Globals.ThisAddIn.SetHeader("x-om-trackingid", ref m, "", messageID, logFile);
+                                        Globals.ThisAddIn.SetHeader("x-om-tracking-id", ref m, "", messageID, logFile);
 
                                         if (ol.AccountType == Microsoft.Office.Interop.Outlook.OlAccountType.olImap)
                                         {

@@ -6,8 +6,8 @@ using Microsoft.Office.Interop.Outlook;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
-using BrineZa.Client;
-using BrineZa.Client.Config;
+using OathMail.Client;
+using OathMail.Client.Config;
 using NSDK;
 using RDOSession = Redemption.RDOSession;
 using RDOMail = Redemption.RDOMail;
@@ -15,7 +15,6 @@ using RedemptionLoader = Redemption.RedemptionLoader;
 
 namespace SolraTor
 {
-    [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
     [PermissionSet(SecurityAction.Demand, Name ="FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
     {
@@ -181,9 +180,9 @@ namespace SolraTor
         #region Outlook Security
         /// <summary>
         /// Returns true only when the sender is rated untrusted, the configured action is
-        /// MoveToJunk and the move does not throw; other ratings and actions return false.
+        /// Move2Spam and the move does not throw; other ratings and actions return false.
         /// </summary>
-        public static bool HandleUntrusted(MailItem mail, BrineZaServerPublicCredentials publicCredentials, MAPIFolder spamMAPIFolder = null)
+        public static bool HandleUntrusted(MailItem mail, OathMailServerPublicCredentials publicCredentials, MAPIFolder spamMAPIFolder = null)
         {
             
             switch (publicCredentials.SenderRating)
@@ -193,7 +192,7 @@ namespace SolraTor
                     {
                         switch (ConfigHandler.UntrustedAction)
                         {
-                            case AuthenticateSenderEnum.MoveToJunk:
+                            case AuthenticateSenderEnum.Move2Spam:
 
                                 NameSpace space = Globals.ThisAddIn.Application.GetNamespace("MAPI");
                                 bool spamFolderSet = false;
@@ -372,7 +371,7 @@ namespace SolraTor
                         session.MAPIOBJECT = mail.Application.Session.MAPIOBJECT;
 
                         RDOMail rmail = (RDOMail)session.GetRDOObjectFromOutlookObject(mail);
-                        dynamic trackingID = FindHeader("x-om-trackingid", mail);
+                        dynamic trackingID = FindHeader("x-om-tracking-id", mail);
 
                         object fail;
                         fail = trackingID;
@@ -482,7 +481,7 @@ namespace SolraTor
                                     }
 
 
-                                    EmailWrapper.AddDecryptedProperties(mail, rmail, FromSMTP);
+                                    EmailWrapper.AddDecryptedProperties(mail, rmail, FromSMTP, true);
 
                                     //restore message text and format
                                     var format = storage.Format;

@@ -8,9 +8,9 @@ using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools.Outlook;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using Office = Microsoft.Office.Core;
-using BrineZa;
+using OathMail;
 using System.Windows.Forms;
-using BrineZa.Client.Config;
+using OathMail.Client.Config;
 using System.Reflection;
 using NSDK;
 

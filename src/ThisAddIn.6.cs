@@ -42,7 +42,7 @@ namespace SolraTor
             {
                 Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
                 mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-                int tag = 0x7D0001E;
+                int tag = 0x007D001E;
                 string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
                 if (allHeaders == null) return false;
                 string[] strSplit = allHeaders.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -50,9 +50,9 @@ namespace SolraTor
                 {
                     string s = strSplit[i];
                     string str2 = s.Trim();
-                    if (str2.ToLower().StartsWith(verified_key_name))
+                    if (str2.ToLower().StartsWith(verified_key_name.ToLower()))
                     {
-                        messageID = str2.Substring(verified_key_name.Length).Trim();
+                        messageID = str2.Substring(verified_key_name.Length + 1).Trim();
                         break;
                     }
                 }
@@ -106,7 +106,7 @@ namespace SolraTor
                     {
                         Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
                         mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-                        int tag = 0x7D0001E;
+                        int tag = 0x007D001E;
                         string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
                         if (allHeaders == null)
                         {
@@ -119,7 +119,7 @@ namespace SolraTor
                                     {
                                         return null;
                                     }
-                                    if (!dict.TryGetValue(header, out var val))
+                                    if (!dict.TryGetValue(header.ToLower(), out var val))
                                     {
                                         return null;
                                     }
@@ -195,7 +195,7 @@ namespace SolraTor
 
             Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
             mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-            int tag = 0x7D0001E;
+            int tag = 0x007D001E;
             string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
             if (allHeaders == null) return null;
             string[] strSplit = allHeaders.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -254,7 +254,7 @@ namespace SolraTor
 
                 if (ipString != null)
                 {
-                    if (!BrineZa.Client.IPHelper.IsReserved(ipString))
+                    if (!OathMail.Client.IPHelper.IsReserved(ipString))
                     {
                         if (thLogFile != null) thLogFile.WriteLine("[" + DateTime.Now.ToString() + "]FindIP(): Returning on first try");
                         return ipString;
@@ -329,7 +329,7 @@ namespace SolraTor
 
                         if (ipString != null)
                         {
-                            if (!BrineZa.Client.IPHelper.IsReserved(ipString)) return ipString;
+                            if (!OathMail.Client.IPHelper.IsReserved(ipString)) return ipString;
                             ipString = null;
                         }
                     }
@@ -516,7 +516,7 @@ namespace SolraTor
             {
                 Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
                 mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-                int tag = 0x7D0001E;
+                int tag = 0x007D001E;
                 string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
                 if (allHeaders == null) return null;
                 string[] strSplit = allHeaders.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);

@@ -6,10 +6,10 @@ using Office = Microsoft.Office.Core;
 using System.Security;
 using System.IO;
 using Microsoft.Office.Tools;
-using BrineZa.Client;
-using BrineZa.Client.Config;
+using OathMail.Client;
+using OathMail.Client.Config;
 using System.Threading;
-using BrineZa.Client.Storage;
+using OathMail.Client.Storage;
 using NSDK;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
@@ -23,7 +23,7 @@ namespace SolraTor
     public partial class ThisAddIn
     {
 
-        bool blnMailInProcess = false;
+        internal static bool blnMailInProcess = false;
         System.Timers.Timer notifHoldTimer;
         private Dictionary<string, bool> comboServers = new Dictionary<string, bool>();
 

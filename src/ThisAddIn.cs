@@ -5,7 +5,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 using Office = Microsoft.Office.Core;
 using Microsoft.Office.Tools.Outlook;
 using System.Security.Cryptography;
-using BrineZa.Client.Config;
+using OathMail.Client.Config;
 using System.Threading;
 using System.Runtime.InteropServices;
 using Redemption;

@@ -7,6 +7,11 @@ namespace SolraTor
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     internal sealed class ThisRibbonCollection : Microsoft.Office.Tools.Ribbon.RibbonCollectionBase
     {
+        internal ThisRibbonCollection(Microsoft.Office.Tools.Ribbon.RibbonFactory factory) :
+                base(factory)
+        {
+        }
+
         internal ThisRibbonCollection this[Microsoft.Office.Interop.Outlook.Inspector inspector]
         {
             get

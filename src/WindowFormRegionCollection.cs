@@ -13,6 +13,11 @@ namespace SolraTor
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     internal sealed class WindowFormRegionCollection : Microsoft.Office.Tools.Outlook.FormRegionCollectionBase
     {
+        public WindowFormRegionCollection(System.Collections.Generic.IList<Microsoft.Office.Tools.Outlook.IFormRegion> list) :
+                base(list)
+        {
+        }
+
         internal MailViewRegion MailViewRegion
         {
             get
@@ -36,6 +41,34 @@ namespace SolraTor
                         return ((InviteRegion2)(formRegion));
                 }
                 return null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Gives the form regions open in a given Outlook inspector or explorer window.
+    /// </summary>
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    internal sealed class ThisFormRegionCollection : Microsoft.Office.Tools.Outlook.FormRegionCollectionBase
+    {
+        public ThisFormRegionCollection(System.Collections.Generic.IList<Microsoft.Office.Tools.Outlook.IFormRegion> list) :
+                base(list)
+        {
+        }
+
+        internal WindowFormRegionCollection this[Outlook.Explorer explorer]
+        {
+            get
+            {
+                return ((WindowFormRegionCollection)(Globals.ThisAddIn.GetFormRegions(explorer, typeof(WindowFormRegionCollection))));
+            }
+        }
+
+        internal WindowFormRegionCollection this[Outlook.Inspector inspector]
+        {
+            get
+            {
+                return ((WindowFormRegionCollection)(Globals.ThisAddIn.GetFormRegions(inspector, typeof(WindowFormRegionCollection))));
             }
         }
     }
