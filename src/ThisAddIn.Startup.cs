@@ -120,10 +120,12 @@ namespace SolraTor
             }
             else authKey = credentials.AuthKey;
             SetHeader("X-om-authkey", ref mail, authKey ?? "NO-AUTH-KEY");
-            SetHeader("X-OM-Tracking-ID", ref mail, EmailWrapper.NewTrackingID(sender));
+            string trackingID = EmailWrapper.NewTrackingID(sender);
+            SetHeader("X-OM-Tracking-ID", ref mail, trackingID);
             SetHeader("x-om-timestamp", ref mail, OMAuth.GetNewTimestamp().ToString());
 
-            Msgrcpt msgrcpt = new Msgrcpt(mail.Subject, sender, GetMessageID(mail));
+            // The Message-ID is given only on the way out, so the tracking id names the mail.
+            Msgrcpt msgrcpt = new Msgrcpt(mail.Subject, sender, trackingID);
             for (int i = 1; i <= mail.Recipients.Count; i++) msgrcpt.addRcpt(mail.Recipients[i].Address);
             lock (msgrcptLock) msgrcpts.Add(msgrcpt);
             msgrcptMre.Set();

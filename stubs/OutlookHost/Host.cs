@@ -476,7 +476,7 @@ namespace OutlookHost
         {
             while (e is TargetInvocationException && e.InnerException != null)
                 e = e.InnerException;
-            return e.GetType().Name + ": " + e.Message;
+            return e.GetType().Name + ": " + e.Message + (Environment.GetEnvironmentVariable("HOST_TRACE") != null ? "\n" + e.StackTrace : "");
         }
 
         private static bool Same(string a, string b)

@@ -23,7 +23,9 @@ namespace SolraTor.Tests
     /// </summary>
     public class ServiceFixture : IDisposable
     {
+        public const string Alice = "alice@sydetec.example", Bob = "bob@sydetec.example", Carol = "carol@elsewhere.example";
         private Process server;
+        private OutlookHost.Host host;
 
         public ServiceFixture()
         {
@@ -67,8 +69,26 @@ namespace SolraTor.Tests
             server.WaitForExit();
         }
 
+        /// <summary>
+        /// The start on a profile of Alice and Bob (registered, active) and Carol (not registered),
+        /// made once: the add-in keeps its state in statics.
+        /// </summary>
+        public OutlookHost.Host Host
+        {
+            get
+            {
+                if (host != null) return host;
+                Register(Alice);
+                Register(Bob);
+                var profile = Path.Combine(Root, "profile.txt");
+                File.WriteAllText(profile, Alice + " pop3 Alice\n" + Bob + " pop3 Bob\n" + Carol + " imap Carol\n");
+                return host = new OutlookHost.Host(profile, DropDir);
+            }
+        }
+
         public void Dispose()
         {
+            if (host != null) host.Dispose();
             Stop();
             try { Directory.Delete(Root, true); } catch (Exception) { }
         }

@@ -323,7 +323,7 @@ namespace OutlookStandIn
         public MAPIFolder Add(string Name, object Type = null)
         {
             lock (list)
-                return this[Name] == null ? Create(Name) : throw new COMException("Cannot create the folder \"" + Name + "\": it exists.");
+                return Named(Name) == null ? Create(Name) : throw new COMException("Cannot create the folder \"" + Name + "\": it exists.");
         }
 
         internal StandInFolder Create(string name)
@@ -333,7 +333,10 @@ namespace OutlookStandIn
             return f;
         }
 
-        public MAPIFolder this[object Index] => Index is string s ? Find(f => string.Equals(f.Name, s, StringComparison.OrdinalIgnoreCase)) : At(Index);
+        // The session's folders answer null for an unknown name, as the add-in expects; a folder's sub-folders throw.
+        public MAPIFolder this[object Index] => Index is string s ? Named(s) ?? (parent == null ? null : throw new COMException("The folder \"" + s + "\" was not found.")) : At(Index);
+
+        StandInFolder Named(string name) => Find(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
     public class StandInItems : Items

@@ -61,7 +61,7 @@ namespace OutlookStandIn
         public string SenderEmailType => senderAddress == null ? "" : "SMTP";
         public AddressEntry Sender => senderAddress == null ? null : app.session.Entry(senderName, senderAddress);
         public object MAPIOBJECT => this;
-        public dynamic Parent => folder;
+        public dynamic Parent => folder ?? SendingAccount.store.Default(OlDefaultFolders.olFolderDrafts);
         public Inspector GetInspector => inspector ?? (inspector = new StandInInspector(app, this));
         public MAPIFolder SaveSentMessageFolder => SendingAccount.store.Default(OlDefaultFolders.olFolderSentMail);
         internal StandInAccount SendingAccount => (StandInAccount)SendUsingAccount ?? app.session.DefaultAccount;
