@@ -15,7 +15,8 @@ namespace SolraTor.Tests
     public partial class JobTests
     {
         private const string Headers = "http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-C000-000000000046}/";
-        private const string Alice = ServiceFixture.Alice, Bob = ServiceFixture.Bob, Carol = ServiceFixture.Carol;
+        private const string Alice = ServiceFixture.Alice, Bob = ServiceFixture.Bob, Carol = ServiceFixture.Carol,
+            Dave = ServiceFixture.Dave, Erin = ServiceFixture.Erin;
         private readonly ServiceFixture svc;
         private readonly OutlookHost.Host host;
 

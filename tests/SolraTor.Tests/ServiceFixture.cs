@@ -23,7 +23,8 @@ namespace SolraTor.Tests
     /// </summary>
     public class ServiceFixture : IDisposable
     {
-        public const string Alice = "alice@sydetec.example", Bob = "bob@sydetec.example", Carol = "carol@elsewhere.example";
+        public const string Alice = "alice@sydetec.example", Bob = "bob@sydetec.example", Carol = "carol@elsewhere.example",
+            Dave = "dave@sydetec.example", Erin = "erin@sydetec.example";
         private Process server;
         private OutlookHost.Host host;
 
@@ -70,8 +71,9 @@ namespace SolraTor.Tests
         }
 
         /// <summary>
-        /// The start on a profile of Alice and Bob (registered, active) and Carol (not registered),
-        /// made once: the add-in keeps its state in statics.
+        /// The start on a profile of Alice and Bob (registered, active), Carol and Dave (not
+        /// registered) and Erin (registered, not active), made once: the add-in keeps its state in
+        /// statics.
         /// </summary>
         public OutlookHost.Host Host
         {
@@ -80,8 +82,10 @@ namespace SolraTor.Tests
                 if (host != null) return host;
                 Register(Alice);
                 Register(Bob);
+                Register(Erin);
+                ConfigHandler.SetActive(Erin, false);
                 var profile = Path.Combine(Root, "profile.txt");
-                File.WriteAllText(profile, Alice + " pop3 Alice\n" + Bob + " pop3 Bob\n" + Carol + " imap Carol\n");
+                File.WriteAllText(profile, Alice + " pop3 Alice\n" + Bob + " pop3 Bob\n" + Carol + " imap Carol\n" + Dave + " pop3 Dave\n" + Erin + " pop3 Erin\n");
                 return host = new OutlookHost.Host(profile, DropDir);
             }
         }
