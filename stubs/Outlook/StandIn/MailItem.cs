@@ -127,6 +127,7 @@ namespace OutlookStandIn
 
         public void Save()
         {
+            recipients.ResolveAll();
             if (folder == null)
                 Place(SendingAccount.store.Default(OlDefaultFolders.olFolderDrafts));
             LastModificationTime = DateTime.Now;
