@@ -385,6 +385,7 @@ namespace SolraTor
 
                     }
 
+                    var text = mail.Body;
                     var content = new OMPClient().EncryptMessage(mail.Subject, sender, recipient, body, format, atts, out encryptedStorage, out mailPath);
 
                     // A null result means encryption failed. The user can choose OK to fall
@@ -444,13 +445,13 @@ namespace SolraTor
                         }
                     }
 
-                    // Signing runs after encryption on the same mail. It signs the original body
-                    // held in the body variable, not the notice that replaced it.
+                    // Signing runs after encryption on the same mail. It signs the original plain
+                    // text, which the receivers verify, not the notice that replaced it.
                     var isSignOn = EmailWrapper.IsSignOn(mail, RDmail);
 
                     if(isSignOn)
                     {
-                        content = new OMPClient().SignMessage(mail.Subject, recipient, sender, sender, body, out mailPath);
+                        content = new OMPClient().SignMessage(mail.Subject, recipient, sender, sender, text, out mailPath);
                         if(!string.IsNullOrWhiteSpace(content))
                         {
                             mail.Attachments.Add(content, Type.Missing, Type.Missing, "sig.omf");
