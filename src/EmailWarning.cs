@@ -5,7 +5,7 @@ namespace SolraTor
 {
     public class EmailWarning : Form
     {
-        CheckBox chkDontAsk = new CheckBox { Text = "Don't ask again", AutoSize = true, Location = new Point(12, 80) };
+        CheckBox chkDontAsk = new CheckBox { Name = "chkDontAsk", Text = "Don't ask again", AutoSize = true, Location = new Point(12, 80) };
 
         public bool DontAskAgain
         {

@@ -213,7 +213,7 @@ namespace SolraTor
 
                         // Mail the user has tagged with the "Trusted" category, and mail whose
                         // reputation header is "unknown", are never warned about.
-                        if (!HasCategory(mail, "Trusted") && h1.ToLower() != "unknown"  )
+                        if (!HasCategory(mail, "Trusted") && (h1 == null || h1.ToLower() != "unknown"))
                         {
 
                             // A warning is due when the reputation header is anything other than

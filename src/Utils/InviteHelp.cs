@@ -6,7 +6,7 @@ namespace Utils
 {
     public class InviteHelp : Form
     {
-        CheckBox chkDontShow = new CheckBox { Text = "Don't show this again", AutoSize = true, Location = new Point(12, 100) };
+        CheckBox chkDontShow = new CheckBox { Name = "chkDontShow", Text = "Don't show this again", AutoSize = true, Location = new Point(12, 100) };
 
         public InviteHelp()
         {

@@ -24,6 +24,7 @@ namespace OutlookStandIn
             msg.Subject = item.Subject ?? "";
             msg.Date = DateTimeOffset.Now;
             msg.MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId(from.SmtpAddress.Substring(from.SmtpAddress.IndexOf('@') + 1));
+            msg.Headers.Add("X-Mailer", "Microsoft Outlook 14.0");
             foreach (var p in item.Properties.Where(p => p.Key.StartsWith(StandInMailItem.HeaderSet, StringComparison.OrdinalIgnoreCase)))
             {
                 string name = p.Key.Substring(StandInMailItem.HeaderSet.Length);
