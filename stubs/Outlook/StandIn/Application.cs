@@ -467,10 +467,7 @@ namespace OutlookStandIn
                 return true;
             var a = session.FindAccount(Name);
             if (a != null)
-            {
                 Address = a.SmtpAddress;
-                Name = a.DisplayName;
-            }
             else if (MimeKit.MailboxAddress.TryParse(Name, out var m) && m.Address.Contains("@"))
             {
                 Address = m.Address;
