@@ -306,6 +306,7 @@ namespace SolraTor
                         Stream webStream = webResponse.GetResponseStream();
                         DataContractJsonSerializer jss = new DataContractJsonSerializer(typeof(CredResult));
                         CredResult cr = (CredResult)jss.ReadObject(webStream);
+                        webResponse.Close();
                         if (cr.success)
                         {
                             // When opened from the options panel, the tokens are only handed back
@@ -402,6 +403,7 @@ namespace SolraTor
                         Stream webStream = webResponse.GetResponseStream();
                         DataContractJsonSerializer jss = new DataContractJsonSerializer(typeof(CredResult));
                         CredResult cr = (CredResult)jss.ReadObject(webStream);
+                        webResponse.Close();
                         if (cr.success)
                         {
                             // second web request to complete registration
@@ -434,6 +436,7 @@ namespace SolraTor
                                     Stream webStream2 = webResponse2.GetResponseStream();
                                     DataContractJsonSerializer jss2 = new DataContractJsonSerializer(typeof(CredResult));
                                     CredResult cr2 = (CredResult)jss2.ReadObject(webStream2);
+                                    webResponse2.Close();
                                     
                                     if (cr2.success)
                                     {

@@ -196,6 +196,7 @@ namespace SolraTor
                         DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(CredResult));
 
                         CredResult result = (CredResult)ser.ReadObject(responseStream);
+                        resp.Close();
 
                         if (result.success)
                         {
@@ -290,6 +291,7 @@ namespace SolraTor
                         Stream responseStream = resp.GetResponseStream();
                         DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(CredResult));
                         CredResult result = (CredResult)ser.ReadObject(responseStream);
+                        resp.Close();
                         if (result.success)
                         {
                             webWorker.ReportProgress(50);
