@@ -334,7 +334,9 @@ namespace OutlookHost
             {
                 if (!c.Visible)
                     continue;
-                if (c is Label && c.Text.Length > 0)
+                if (c is LinkLabel)
+                    sb.AppendLine("    link: " + c.Text);
+                else if (c is Label && c.Text.Length > 0)
                     sb.AppendLine("    label: " + c.Text);
                 else if (c is Button)
                     sb.AppendLine("    button: " + c.Text.Replace("&", "") + (c.Enabled ? "" : " (disabled)"));
@@ -354,13 +356,17 @@ namespace OutlookHost
         private string Press(string text)
         {
             Form f = Topmost();
-            Button b = All(f).OfType<Button>().FirstOrDefault(x => x.Visible && x.Enabled && Same(x.Text.Replace("&", ""), text));
+            Control b = All(f).FirstOrDefault(x => (x is Button || x is LinkLabel) && x.Visible && x.Enabled && Same(x.Text.Replace("&", ""), text));
             if (b == null)
-                throw new ArgumentException("no button \"" + text + "\" in \"" + f.Text + "\"");
+                throw new ArgumentException("no button or link \"" + text + "\" in \"" + f.Text + "\"");
             string title = f.Text;
             return Post(f, () =>
             {
-                b.PerformClick();
+                if (b is LinkLabel)
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(b, new object[] { new LinkLabelLinkClickedEventArgs(((LinkLabel)b).Links[0]) });
+                else
+                    ((Button)b).PerformClick();
                 return "pressed " + text + " in \"" + title + "\"";
             });
         }

@@ -10,7 +10,7 @@ namespace OutlookHost
 commands (one a line, from the script or stdin; ""double quotes"" group words):
   receive | deliver <address> <file.eml> | select <folder> <n>... | click <control id> | ribbon
   open <folder> <n> | compose <from> <to> <subject> <body...> | attach <file> | send | close
-  dialogs | press <button text> | set <control name> <value> | wait <seconds> | dump [folder] | quit
+  dialogs | press <button or link text> | set <control name> <value> | wait <seconds> | dump [folder] | quit
 folder: store then folders, as alice@x.example/Inbox or \\alice@x.example\Inbox; items count from 1";
 
         public static int Main(string[] args)

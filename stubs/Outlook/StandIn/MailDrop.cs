@@ -88,8 +88,9 @@ namespace OutlookStandIn
                     }
                 }
             }
-            if (ids.Count > 0)
-                session.app.OnNewMailEx(string.Join(",", ids));
+            // As in Outlook 2007 and later, NewMailEx is raised once for each item received.
+            foreach (string id in ids)
+                session.app.OnNewMailEx(id);
         }
 
         static StandInMailItem Read(StandInNameSpace session, StandInAccount account, string file)
