@@ -234,6 +234,13 @@ namespace SolraTor
         /// </summary>
         public void OnNewConfirmationEmailEx(string EntryIDCollection)
         {
+            // The event hands over every new mail at once, comma-separated; each is looked at alone.
+            if (EntryIDCollection.Contains(","))
+            {
+                foreach (string entryID in EntryIDCollection.Split(','))
+                    OnNewConfirmationEmailEx(entryID);
+                return;
+            }
             RDOMail mail = null;
             RDOSession sess = null;
             SafeMailItem clone = null;

@@ -127,7 +127,7 @@ namespace SolraTor.Tests
         public void Job04_ValidSignatureMarksMailSignedTamperedDoesNot()
         {
             string subject = Unique("Signed");
-            SendEncrypted(Dave + ";" + Bob, subject, true, "<html><body><p>The <b>signed</b> body</p></body></html>");
+            SendEncrypted(Carol + ";" + Bob, subject, true, "<html><body><p>The <b>signed</b> body</p></body></html>");
             Assert.Contains("Encryption of the email failed", Run("dialogs"));
             Run("press OK");
             var mail = Arrived(Bob, subject);
@@ -155,10 +155,10 @@ namespace SolraTor.Tests
         public void EncryptFailuresLeaveMailUnsentOrEncrypted()
         {
             string cancelled = Unique("Cancelled");
-            SendEncrypted(Dave, cancelled);
+            SendEncrypted(Carol, cancelled);
             Run("press Cancel");
             Assert.Contains(cancelled, Run("close"));
-            Assert.Null(TakeDropped(Dave, cancelled));
+            Assert.Null(TakeDropped(Carol, cancelled));
 
             string subject = Unique("For Bob only");
             SendEncrypted(Bob + ";" + Alice, subject);

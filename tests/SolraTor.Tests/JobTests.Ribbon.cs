@@ -245,7 +245,7 @@ namespace SolraTor.Tests
             svc.SetClientInfo(version, "register.sydetec.example/v2/");
             try
             {
-                var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookHost.exe") + "\" profile.txt drop script.txt")
+                var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(ServiceFixture.Bin, "OutlookHost.exe") + "\" profile.txt drop script.txt")
                 {
                     WorkingDirectory = dir,
                     UseShellExecute = false,

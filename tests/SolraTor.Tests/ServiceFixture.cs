@@ -45,6 +45,9 @@ namespace SolraTor.Tests
             ConfigHandler.RegisterUrl = Url;
         }
 
+        /// <summary>The folder of the test assembly and of the programs built beside it.</summary>
+        public static readonly string Bin = Path.GetDirectoryName(typeof(ServiceFixture).Assembly.Location);
+
         public string Root { get; private set; }
         public string DataDir { get; private set; }
         public string DropDir { get; private set; }
@@ -54,7 +57,7 @@ namespace SolraTor.Tests
         /// <summary>Starts the service (again, on the same port and state) and waits until it listens.</summary>
         public void Start()
         {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OathMailServer.exe");
+            var exe = Path.Combine(Bin, "OathMailServer.exe");
             server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + Port + " \"" + DataDir + "\" \"" + DropDir + "\"")
             {
                 UseShellExecute = false,

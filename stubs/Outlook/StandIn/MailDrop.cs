@@ -89,9 +89,8 @@ namespace OutlookStandIn
                     }
                 }
             }
-            // As in Outlook 2007 and later, NewMailEx is raised once for each item received.
-            foreach (string id in ids)
-                session.app.OnNewMailEx(id);
+            if (ids.Count > 0)
+                session.app.OnNewMailEx(string.Join(",", ids));
         }
 
         static StandInMailItem Read(StandInNameSpace session, StandInAccount account, string file)
