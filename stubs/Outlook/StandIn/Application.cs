@@ -149,9 +149,9 @@ namespace OutlookStandIn
             folders.Put(store.Root);
         }
 
-        internal string Register(object o)
+        internal string Register(object o, string id = null)
         {
-            string id = Guid.NewGuid().ToString("N").ToUpperInvariant();
+            id = id ?? Guid.NewGuid().ToString("N").ToUpperInvariant();
             lock (ids) ids[id] = o;
             return id;
         }

@@ -52,7 +52,18 @@ namespace OutlookStandIn
         public string MessageClass => "IPM.Note";
         public bool Sent { get; internal set; }
         public string Subject { get; set; } = "";
-        public string Categories { get; set; } = "";
+        string categories = "";
+        bool gone;
+
+        // Outlook keeps the categories as a list: entries are trimmed and empty ones dropped.
+        public string Categories
+        {
+            get => Live().categories;
+            set => Live().categories = string.Join(", ", (value ?? "").Split(',').Select(c => c.Trim()).Where(c => c.Length > 0));
+        }
+
+        // As in Outlook, an item object is unusable once its item is deleted.
+        StandInMailItem Live() => gone ? throw new COMException("The item has been moved or deleted.") : this;
         public DateTime ReceivedTime { get; internal set; } = new DateTime(4501, 1, 1);
         public DateTime LastModificationTime { get; private set; } = DateTime.Now;
         public string ReceivedByEntryID { get; internal set; } = "";
@@ -127,6 +138,7 @@ namespace OutlookStandIn
 
         public void Save()
         {
+            Live();
             if (folder == null)
                 Place(SendingAccount.store.Default(OlDefaultFolders.olFolderDrafts));
             LastModificationTime = DateTime.Now;
@@ -134,21 +146,28 @@ namespace OutlookStandIn
 
         public object Move(MAPIFolder DestFldr)
         {
+            Live();
             Place((StandInFolder)DestFldr);
             return this;
         }
 
         public void Delete()
         {
-            if (folder == null)
+            if (Live().folder == null)
                 return;
             var bin = folder.store.Default(OlDefaultFolders.olFolderDeletedItems);
+            folder.Take(this);
+            gone = true;
             if (folder != bin)
             {
-                Place(bin);
+                // The item in Deleted Items keeps its entry id but is another object.
+                var moved = (StandInMailItem)MemberwiseClone();
+                moved.folder = null;
+                moved.gone = false;
+                app.session.Register(moved, EntryID);
+                moved.Place(bin);
                 return;
             }
-            folder.Take(this);
             folder = null;
             app.session.Unregister(EntryID);
         }
