@@ -377,7 +377,7 @@ namespace SolraTor
 
                 else
                 {
-                    mail.Categories.Replace(category, "");
+                    mail.Categories = mail.Categories.Replace(category, "");
 
                     mail.Categories += ", " + category;
                 }

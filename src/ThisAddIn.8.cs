@@ -231,8 +231,9 @@ namespace SolraTor
                             MailItem mi = (MailItem)Application.Session.GetItemFromID(item.Value);
                             string mailID = GetDictVal(ref mi, null);
                             // After more than 10 passes, with the service up, the item is dropped
-                            // from every queue structure. The lower bound is pulled back to its
-                            // time so the folder scan in bw picks it up again.
+                            // from every queue structure. The lower bound is pulled back to just
+                            // before its time, as the scan in bw starts after the bound, so the
+                            // scan picks it up again.
                             if ((tries > 10) && masUp)
                             {
                                 lock (mailQLock)
@@ -241,7 +242,7 @@ namespace SolraTor
                                     queued.Remove(mailID);
                                     mailQTries.Remove(item.Value);
                                 }
-                                if (item.Key < threadLowerBound) threadLowerBound = item.Key;
+                                if (item.Key <= threadLowerBound) threadLowerBound = item.Key.AddTicks(-1);
                             }
                             else
                             {

@@ -73,6 +73,31 @@ namespace SolraTor
                     && curproc != mailInProcStatus.Done && mail.SenderEmailAddress != null
                     && gblFolders.TryGetValue(folderObj.EntryID, out doesExist))
                 {
+                    // The label is set before the mail is queued: the queue worker also wakes on
+                    // its own and must not find the mail without it.
+                    if (NeedsProperties(mail, entryID))
+                    {
+                        if (!HasCategory(mail, verifying_label))
+                        {
+                            AddCategory(ref mail, "Awaiting", false, Outlook.OlCategoryColor.olCategoryColorBlack);
+
+
+                        }
+                        else
+                        {
+                            // If the mail already carries the verifying label but the server says
+                            // the reputation is unknown, the label is removed, since no
+                            // verification will follow.
+                            string reputation = FindHeader("X-OM-Reputation", mail, entryID);
+                            if (reputation == null) reputation = "";
+                            if (reputation.ToLower().Equals("unknown"))
+                            {
+                                RemoveCategory(ref mail, verifying_label);
+                            }
+                        }
+                        // The mail is saved for every account type except POP3.
+                        if (mail.SendUsingAccount.AccountType != Outlook.OlAccountType.olPop3) mail.Save();
+                    }
                     lock (mailQLock)
                     {
                         // The "queued" set stops duplicate queue entries when the same mail
@@ -121,31 +146,6 @@ namespace SolraTor
 
                     });
                     queueThread.Start();
-                    // NeedsProperties is checked again here because the mail is handled in this
-                    // same pass, separately from the queued work.
-                    if (NeedsProperties(mail, entryID))
-                    {
-                        if (!HasCategory(mail, verifying_label))
-                        {
-                            AddCategory(ref mail, "Awaiting", false, Outlook.OlCategoryColor.olCategoryColorBlack);
-
-
-                        }
-                        else
-                        {
-                            // If the mail already carries the verifying label but the server says
-                            // the reputation is unknown, the label is removed, since no
-                            // verification will follow.
-                            string reputation = FindHeader("X-OM-Reputation", mail, entryID);
-                            if (reputation == null) reputation = "";
-                            if (reputation.ToLower().Equals("unknown"))
-                            {
-                                RemoveCategory(ref mail, verifying_label);
-                            }
-                        }
-                        // The mail is saved for every account type except POP3.
-                        if (mail.SendUsingAccount.AccountType != Outlook.OlAccountType.olPop3) mail.Save();
-                    }
                     // This wakes the queue worker after the new entry and the category change are
                     // in place.
                     mailQMRE.Set();
