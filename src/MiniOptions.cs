@@ -172,9 +172,9 @@ namespace SolraTor
                 return;
             }
 
-            // When the proxy box is checked, OK does nothing. The password box is disabled and no
-            // request is sent, so the dialog stays open.
-            if (UseProxy) { return; } else {
+            // When the proxy box is checked, no request is sent: the dialog closes with OK and the
+            // caller stores the proxy choice.
+            if (UseProxy) { this.DialogResult = System.Windows.Forms.DialogResult.OK; return; } else {
                 setFormBusy(true);
 
                 // start the timer here.
