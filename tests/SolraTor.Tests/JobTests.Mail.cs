@@ -1,0 +1,167 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using OathMail.Client.Config;
+using Xunit;
+
+namespace SolraTor.Tests
+{
+    public partial class JobTests
+    {
+        /// <summary>Puts a hand-written mail for an address into the drop (a remote sender).</summary>
+        private void Deliver(string from, string to, string subject, string headers = "")
+        {
+            var file = Path.Combine(svc.Root, Guid.NewGuid().ToString("N") + ".eml");
+            File.WriteAllText(file, "From: " + from + "\r\nTo: " + to + "\r\nSubject: " + subject + "\r\nMessage-ID: <"
+                + Guid.NewGuid().ToString("N") + "@nowhere.example>\r\n" + headers + "\r\nHello\r\n");
+            Run("deliver " + to + " " + file);
+        }
+
+        private bool Recorded(string trackingId, string rcpt)
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(svc.DataDir, "state.json"))
+                    .Contains("\"MessageId\":\"" + trackingId + "\",\"Rcpt\":\"" + rcpt + "\",\"Sender\":\"" + Alice + "\"");
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
+        public void Job02_MailWithAWrongOrMissingKeyIsMovedToUntrusted()
+        {
+            string wrong = Unique("Wrong key"), missing = Unique("No key");
+            Deliver(Alice, Bob, wrong, "X-om-authkey: not-a-key\r\n");
+            Deliver(Alice, Bob, missing);
+            Run("receive");
+            foreach (string subject in new[] { wrong, missing })
+            {
+                var mail = Find("Untrusted", subject);
+                WaitFor(() => mail.Categories == "xx, Untrusted");
+                Assert.Equal("Untrusted", Header(mail, "X-OM-Reputation"));
+                Assert.DoesNotContain(Items(Bob + "/Inbox"), m => m.Subject == subject);
+            }
+        }
+
+        [Fact]
+        public void Job02_MailFromAnUnregisteredSenderLosesItsLabel()
+        {
+            string carol = Unique("From Carol"), stranger = Unique("From a stranger");
+            Run("compose " + Carol + " " + Bob + " \"" + carol + "\" hi");
+            Run("send");
+            Deliver("someone@nowhere.example", Bob, stranger);
+            Run("receive");
+            foreach (string subject in new[] { carol, stranger })
+            {
+                var mail = Find(Bob + "/Inbox", subject);
+                WaitFor(() => Header(mail, "X-OM-Reputation") == "UNKNOWN" && mail.Categories == "");
+            }
+            // Carol's account is not active: her mail went out unstamped.
+            Assert.Null(Header(Find(Carol + "/Sent Items", carol), "X-om-authkey"));
+        }
+
+        [Fact]
+        public void Job02_WithTheServiceDownMailAwaitsAndIsRetried()
+        {
+            string subject = Unique("Service down");
+            Run("compose " + Alice + " " + Bob + " \"" + subject + "\" hi");
+            Run("send");
+            svc.Stop();
+            OutlookStandIn.StandInMailItem mail = null;
+            try
+            {
+                Run("receive");
+                mail = Find(Bob + "/Inbox", subject);
+                WaitFor(() => mail.Categories == "Awaiting");
+                Thread.Sleep(1500);
+                Assert.Equal("Awaiting", mail.Categories);
+                Assert.Null(Header(mail, "X-OM-Reputation"));
+            }
+            finally
+            {
+                svc.Start();
+            }
+            // Retried until the service answers; past 10 tries the queue lets it go and the
+            // background rescan (bw, pumped every 60 s) queues it again.
+            WaitFor(() => mail.Categories == "xx, Trusted", 90);
+        }
+
+        [Fact]
+        public void Job07_SentMailIsStampedAndItsRecipientsReported()
+        {
+            string subject = Unique("Stamped");
+            Run("compose " + Alice + " " + Bob + ";" + Carol + " \"" + subject + "\" hi");
+            Run("send");
+            var sent = Find(Alice + "/Sent Items", subject);
+            string id = Header(sent, "X-OM-Tracking-ID");
+            Assert.False(string.IsNullOrEmpty(Header(sent, "X-om-authkey")));
+            Assert.False(string.IsNullOrEmpty(Header(sent, "x-om-timestamp")));
+            WaitFor(() => Recorded(id, Bob) && Recorded(id, Carol));
+        }
+
+        [Fact]
+        public void Job12_VerifyQueuesTheSelectedMails()
+        {
+            string one = Unique("Verify one"), two = Unique("Verify two");
+            Run("compose " + Alice + " " + Erin + ";" + Bob + " \"" + one + "\" hi");
+            Run("send");
+            Run("compose " + Alice + " " + Erin + " \"" + two + "\" hi");
+            Run("send");
+            Run("receive");
+            var bobs = Find(Bob + "/Inbox", one);
+            WaitFor(() => bobs.Categories == "xx, Trusted");
+            // Erin's account is not active: her copies are left alone.
+            var mails = new[] { Find(Erin + "/Inbox", one), Find(Erin + "/Inbox", two) };
+            Assert.All(mails, m => Assert.True(m.Categories == "" && Header(m, "X-OM-Reputation") == null));
+            ConfigHandler.SetActive(Erin, true);
+            try
+            {
+                var inbox = Items(Erin + "/Inbox").ToList();
+                Run("select " + Erin + "/Inbox " + (inbox.IndexOf(mails[0]) + 1) + " " + (inbox.IndexOf(mails[1]) + 1));
+                Run("click btnVerify");
+                WaitFor(() => mails.All(m => m.Categories == "xx, Trusted"));
+            }
+            finally
+            {
+                ConfigHandler.SetActive(Erin, false);
+            }
+        }
+
+        [Fact]
+        public void Job17_AddingAnAccountInProxyModeRunsTheProxyTest()
+        {
+            var creds = ConfigHandler.GetCredentials(Erin);
+            string key = ConfigHandler.RegPath + @"\" + Erin;
+            try
+            {
+                Run("click btnOptions");
+                Run("set lstAccounts Erin");
+                Run("press Add Account");
+                Run("set useProxy true");
+                Run("press OK");
+                WaitFor(() => Run("dialogs").Contains("use a proxy anyway?"));
+                Run("press Yes");
+                WaitFor(() => Items(Erin + "/Deleted Items").Any(m => m.Subject == "Sydetec proxy test"));
+                Assert.DoesNotContain(Items(Erin + "/Inbox"), m => m.Subject == "Sydetec proxy test");
+                Thread.Sleep(1000);
+                Assert.DoesNotContain("use a proxy anyway?", Run("dialogs"));
+                Assert.Equal("1", NSDK.Registry.I.Read(ConfigHandler.WritableHKCU, key, "ProxyActionDefault", null));
+                Assert.True(ConfigHandler.GetServerProxyAction("pop3.sydetec.example"));
+                Assert.True(ConfigHandler.GetServerProxyAction("smtp.sydetec.example"));
+            }
+            finally
+            {
+                Run("press Cancel");
+                ConfigHandler.SetCredentials(Erin, creds);
+                ConfigHandler.SetActive(Erin, false);
+                using (var k = Registry.CurrentUser.OpenSubKey(key, true)) k.DeleteValue("ProxyActionDefault", false);
+                Registry.CurrentUser.DeleteSubKeyTree(ConfigHandler.RegPath + @"\Servers", false);
+            }
+        }
+    }
+}
