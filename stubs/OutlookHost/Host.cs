@@ -122,6 +122,9 @@ namespace OutlookHost
             {
                 App.Quit();
                 Loader.Shutdown();
+                lock (seen)
+                    foreach (Form f in seen)
+                        f.Dispose();
                 return "add-in shut down";
             });
             ui.BeginInvoke((Action)(() => System.Windows.Forms.Application.ExitThread()));
@@ -283,6 +286,10 @@ namespace OutlookHost
             }
         }
 
+        // Every window seen: closed dialogs are left undisposed, and Mono's finalizers for them fail once the
+        // graphics library has shut down at exit, so the host disposes them when it quits, as Outlook would.
+        private static readonly HashSet<Form> seen = new HashSet<Form>();
+
         // Dialogs: read from this thread, changed on the dialog's own thread.
         private static List<Form> Forms()
         {
@@ -290,7 +297,9 @@ namespace OutlookHost
             {
                 try
                 {
-                    return System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
+                    List<Form> forms = System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
+                    lock (seen) seen.UnionWith(forms);
+                    return forms;
                 }
                 catch (Exception) when (tries < 20)
                 {
