@@ -491,7 +491,7 @@ namespace OutlookHost
         {
             while (e is TargetInvocationException && e.InnerException != null)
                 e = e.InnerException;
-            return e.GetType().Name + ": " + e.Message + (Environment.GetEnvironmentVariable("HOST_TRACE") != null ? "\n" + e.StackTrace : "");
+            return e.GetType().Name + ": " + e.Message;
         }
 
         private static bool Same(string a, string b)

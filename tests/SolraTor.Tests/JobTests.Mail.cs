@@ -94,6 +94,10 @@ namespace SolraTor.Tests
         [Fact]
         public void Job07_SentMailIsStampedAndItsRecipientsReported()
         {
+            // Reports wait while the service counts as down (a test may have stopped it): a verified
+            // mail marks it up again.
+            var up = Send(Alice, Bob, Unique("Up"));
+            WaitFor(() => up.Categories == "xx, Trusted");
             string subject = Unique("Stamped");
             Run("compose " + Alice + " " + Bob + ";" + Carol + " \"" + subject + "\" hi");
             Run("send");
