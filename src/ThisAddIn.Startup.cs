@@ -76,7 +76,6 @@ namespace SolraTor
             inspectors.NewInspector += OnNewInspector;
             foreach (Outlook.Account acct in Application.Session.Accounts)
             {
-                if (!OMActive(acct)) continue;
                 Outlook.Items items = acct.DeliveryStore.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderSentMail).Items;
                 items.ItemAdd += SentItemsMAPIItemAdd;
                 sentItems.Add(items);

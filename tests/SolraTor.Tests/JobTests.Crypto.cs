@@ -13,12 +13,12 @@ namespace SolraTor.Tests
     {
         private const string Secret = "The secret body";
 
-        /// <summary>Composes a mail from Alice with notes.txt attached and clicks Send Encrypted (Signing first if asked).</summary>
-        private string SendEncrypted(string to, string subject, bool signing = false, string html = null)
+        /// <summary>Composes a mail (from Alice unless told) with notes.txt attached and clicks Send Encrypted (Signing first if asked).</summary>
+        private string SendEncrypted(string to, string subject, bool signing = false, string html = null, string from = Alice)
         {
             var file = Path.Combine(svc.Root, "notes.txt");
             File.WriteAllText(file, "attached secret");
-            Run("compose " + Alice + " " + to + " \"" + subject + "\" " + Secret);
+            Run("compose " + from + " " + to + " \"" + subject + "\" " + Secret);
             Run("attach " + file);
             if (html != null) ((MailItem)host.App.OpenInspectors.Last().CurrentItem).HTMLBody = html;
             if (signing) Run("click tglSigning");
@@ -75,13 +75,22 @@ namespace SolraTor.Tests
         [Fact]
         public void Job06_SentCopyOfEncryptedMailIsReadable()
         {
-            string subject = Unique("Sent copy");
-            SendEncrypted(Bob, subject);
-            TakeDropped(Bob, subject);
-            var sent = Find(Alice + "/Sent Items", subject);
-            Assert.Equal(Secret, sent.Body);
-            Assert.Equal("notes.txt", Names(sent));
-            Assert.Equal("True", Header(sent, "X-om-decrypted"));
+            // Erin is set up after the add-in started.
+            ConfigHandler.SetActive(Erin, true);
+            try
+            {
+                string subject = Unique("Sent copy");
+                SendEncrypted(Bob, subject, from: Erin);
+                TakeDropped(Bob, subject);
+                var sent = Find(Erin + "/Sent Items", subject);
+                Assert.Equal(Secret, sent.Body);
+                Assert.Equal("notes.txt", Names(sent));
+                Assert.Equal("True", Header(sent, "X-om-decrypted"));
+            }
+            finally
+            {
+                ConfigHandler.SetActive(Erin, false);
+            }
         }
 
         [Fact]
