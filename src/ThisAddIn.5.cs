@@ -232,6 +232,7 @@ namespace SolraTor
                                     // event so the mail is blocked; any other answer unhooks it.
                                     if (dr == DialogResult.No || dr == DialogResult.Cancel)
                                     {
+                                        mail.Open -= untrustedHandler;
                                         mail.Open += untrustedHandler;
                                     }
                                     else

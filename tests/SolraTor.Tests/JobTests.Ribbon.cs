@@ -182,6 +182,8 @@ namespace SolraTor.Tests
                 Assert.Contains("window opened: \"Sydetec Warning\" (modal)", Open(Bob + "/Inbox", mail.Subject));
                 Assert.Contains("cancelled", Run("press No"));
                 Open(Bob + "/Inbox", mail.Subject);
+                Assert.Contains("cancelled", Run("press No"));
+                Open(Bob + "/Inbox", mail.Subject);
                 Assert.Contains("form regions: MailViewRegion", Run("press Yes"));
                 Assert.Contains("label: Trust this sender? Invite them to Sydetec using the button above.", Run("dialogs"));
                 Run("close");
