@@ -25,14 +25,18 @@ namespace NSDK
     }
 
     /// <summary>
-    /// String values under a registry root; writing null removes the value.
+    /// String values under a registry root; writing null removes the value. Reads and writes come
+    /// from the UI and the worker threads at once and are made one at a time: under Mono two open
+    /// handles of one key share one entry, and disposing one empties the other.
     /// </summary>
     public class Registry
     {
         public static readonly Registry I = new Registry();
+        private readonly object keyLock = new object();
 
         public void Write(RegistryKey root, string keyPath, string valueName, string value)
         {
+            lock (keyLock)
             using (var key = root.CreateSubKey(keyPath))
             {
                 if (value != null) key.SetValue(valueName, value);
@@ -42,6 +46,7 @@ namespace NSDK
 
         public string Read(RegistryKey root, string keyPath, string valueName, string defaultValue)
         {
+            lock (keyLock)
             using (var key = root.OpenSubKey(keyPath))
             {
                 var v = key == null ? null : key.GetValue(valueName);

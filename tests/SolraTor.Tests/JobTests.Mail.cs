@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Microsoft.Win32;
 using OathMail.Client.Config;
 using Xunit;
 
@@ -163,8 +162,9 @@ namespace SolraTor.Tests
                 Run("press Cancel");
                 ConfigHandler.SetCredentials(Erin, creds);
                 ConfigHandler.SetActive(Erin, false);
-                using (var k = Registry.CurrentUser.OpenSubKey(key, true)) k.DeleteValue("ProxyActionDefault", false);
-                Registry.CurrentUser.DeleteSubKeyTree(ConfigHandler.RegPath + @"\Servers", false);
+                NSDK.Registry.I.Write(ConfigHandler.WritableHKCU, key, "ProxyActionDefault", null);
+                foreach (var server in new[] { "pop3", "smtp" })
+                    NSDK.Registry.I.Write(ConfigHandler.WritableHKCU, ConfigHandler.RegPath + @"\Servers\" + server + ".sydetec.example", "IsProxy", null);
             }
         }
     }
