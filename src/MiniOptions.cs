@@ -265,6 +265,15 @@ namespace SolraTor
         }
         		
 		
+        // The workers show their messages on the dialog's own thread: under Mono two threads
+        // painting at once crash the graphics library.
+        private DialogResult ShowMessage(string text, string caption = "", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None)
+        {
+            if (InvokeRequired)
+                return (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(text, caption, buttons, icon)));
+            return MessageBox.Show(text, caption, buttons, icon);
+        }
+
         /// <summary>
         /// background worker that performs the interaction with the web server
         /// (when not creating a new account)
@@ -295,7 +304,7 @@ namespace SolraTor
                 WebResponse webResponse = webRequest.GetResponse();
                 if (webResponse == null)
                 {
-                    this.DialogResult = MessageBox.Show("There was a problem getting your tokens.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
+                    this.DialogResult = ShowMessage("There was a problem getting your tokens.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
                     this.Close();
                 }
                 else
@@ -328,7 +337,7 @@ namespace SolraTor
                                 creds.AccessSecret = cr.accsec;
                                 ConfigHandler.SetCredentials(creds.Email, creds);
                                 ConfigHandler.SetActive(username, true);
-                                MessageBox.Show("Your tokens have been configured automatically.  You can start using Sydetec!\nIf you have other email accounts registered for Sydetec, you may add them using the preferences panel.", "Sydetec");
+                                ShowMessage("Your tokens have been configured automatically.  You can start using Sydetec!\nIf you have other email accounts registered for Sydetec, you may add them using the preferences panel.", "Sydetec");
                             }
                             
                             // This is the only path that reports success. Every failure branch
@@ -342,28 +351,28 @@ namespace SolraTor
                             // shows no message at all.
                             if (cr.errorTxt == "invalid username")
                             {
-                                MessageBox.Show("Sydetec was unable to find any credentials for that email.  Please be sure you have properly completed the registration process.", "Sydetec");
+                                ShowMessage("Sydetec was unable to find any credentials for that email.  Please be sure you have properly completed the registration process.", "Sydetec");
                             }
                             else if (cr.errorTxt == "invalid password")
                             {
-                                MessageBox.Show("The password you entered was not valid.  Please re-enter your password, or use the link next to the password field to reset it.", "Sydetec");
+                                ShowMessage("The password you entered was not valid.  Please re-enter your password, or use the link next to the password field to reset it.", "Sydetec");
                             }
                             else if (cr.errorTxt == "database error")
                             {
-                                MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
+                                ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
+                        ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
                         return;
                     }
                 }
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: "+ex.Message, "Sydetec");
+                ShowMessage("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: "+ex.Message, "Sydetec");
                 return;
             }
         }
@@ -391,7 +400,7 @@ namespace SolraTor
                 
                 if (webResponse == null)
                 {
-                    this.DialogResult = MessageBox.Show("There was a problem creating your account.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
+                    this.DialogResult = ShowMessage("There was a problem creating your account.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
                     // Progress 3 has no case in the create-mode progress handler, so it changes
                     // nothing.
                     this.webWorker.ReportProgress(3);
@@ -426,7 +435,7 @@ namespace SolraTor
                             
                             if (webResponse2 == null)
                             {
-                                this.DialogResult = MessageBox.Show("There was a problem creating your account.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
+                                this.DialogResult = ShowMessage("There was a problem creating your account.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
                                 this.Close();
                             }
                             else
@@ -446,7 +455,7 @@ namespace SolraTor
                                         message += "An email has been sent to " + username + " to confirm your address.\n";
                                         message += "\n";
                                         message += "When it arrives, the Sydetec Outlook Plugin will use it to automatically configure your plugin.  You will be required to enter your password again to complete the setup process.";
-                                        MessageBox.Show(message, "Sydetec", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                        ShowMessage(message, "Sydetec", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                         // Progress 2 sets DialogResult to Cancel.
                                         // webWorker_Completed treats that as success in create
                                         // mode and closes the dialog.
@@ -455,10 +464,10 @@ namespace SolraTor
                                     }
                                     else {
                                         
-                                        if (cr2.errorTxt == "DB Failure") { MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); } else if (cr2.errorTxt != null) { MessageBox.Show(cr2.errorTxt, "Sydetec"); } else { MessageBox.Show("There was a problem creating your account.  Please try again later or attempt to register your account again.", "Sydetec"); } 
+                                        if (cr2.errorTxt == "DB Failure") { ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); } else if (cr2.errorTxt != null) { ShowMessage(cr2.errorTxt, "Sydetec"); } else { ShowMessage("There was a problem creating your account.  Please try again later or attempt to register your account again.", "Sydetec"); } 
 
                                     }
-                               } catch (Exception ex) { MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); }
+                               } catch (Exception ex) { ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); }
                             }
 
                         } else
@@ -467,17 +476,17 @@ namespace SolraTor
                             // Progress 1 is reported only for "already registered". It switches
                             // the dialog to sign-in mode and clears the password so the user can
                             // log in instead.
-                            if (cr.errorTxt == "already registered") { MessageBox.Show("This email is already registered.  Did you forget your password?", "Sydetec"); this.webWorker.ReportProgress(1); } else if (cr.errorTxt == "DB Failure") { MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); } else if (cr.errorTxt != null) { MessageBox.Show("Sydetec services experienced the following error: "+cr.errorTxt); } 
+                            if (cr.errorTxt == "already registered") { ShowMessage("This email is already registered.  Did you forget your password?", "Sydetec"); this.webWorker.ReportProgress(1); } else if (cr.errorTxt == "DB Failure") { ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); } else if (cr.errorTxt != null) { ShowMessage("Sydetec services experienced the following error: "+cr.errorTxt); } 
 
                         }
                     
                        
-                   } catch (Exception ex) { MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); }
+                   } catch (Exception ex) { ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec"); }
                 
                 }
              
              } catch (Exception ex) {
-                MessageBox.Show("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: " + ex.Message, "Sydetec");
+                ShowMessage("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: " + ex.Message, "Sydetec");
             }
 
         }

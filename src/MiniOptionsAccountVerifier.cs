@@ -158,6 +158,15 @@ namespace SolraTor
                 /*The form may have already been closed */ }
         }
 
+        // The workers show their messages on the dialog's own thread: under Mono two threads
+        // painting at once crash the graphics library.
+        private DialogResult ShowMessage(string text, string caption = "", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None)
+        {
+            if (InvokeRequired)
+                return (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(text, caption, buttons, icon)));
+            return MessageBox.Show(text, caption, buttons, icon);
+        }
+
         void webWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
@@ -184,7 +193,7 @@ namespace SolraTor
                 WebResponse resp = req.GetResponse();
                 if (resp == null)
                 {
-                    DialogResult = MessageBox.Show("There was a problem getting your tokens.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
+                    DialogResult = ShowMessage("There was a problem getting your tokens.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
                     this.Close();
                 }
                 else
@@ -214,7 +223,7 @@ namespace SolraTor
                             // same value.
                             ConfigHandler.SetCredentials(creds.Email, creds);
                             ConfigHandler.SetActive(user, true);
-                            MessageBox.Show("Your tokens have been configured automatically.  You can start using Sydetec!\nIf you have other email accounts registered for Sydetec, you may add them using the preferences panel.", "Sydetec");
+                            ShowMessage("Your tokens have been configured automatically.  You can start using Sydetec!\nIf you have other email accounts registered for Sydetec, you may add them using the preferences panel.", "Sydetec");
                             webWorker.ReportProgress(50);
                             // After setup succeeds, the add-in stops listening for new mail with
                             // its confirmation handler, so the confirmation mail no longer
@@ -230,27 +239,27 @@ namespace SolraTor
                             // another try.
                             if (errorTxt == "invalid username")
                             {
-                                MessageBox.Show("Sydetec was unable to find any credentials for that email.  Please be sure you have properly completed the registration process.", "Sydetec");
+                                ShowMessage("Sydetec was unable to find any credentials for that email.  Please be sure you have properly completed the registration process.", "Sydetec");
                             }
                             else if (errorTxt == "invalid password")
                             {
-                                MessageBox.Show("The password you entered was not valid.  Please re-enter your password, or use the link next to the password field to reset it.", "Sydetec");
+                                ShowMessage("The password you entered was not valid.  Please re-enter your password, or use the link next to the password field to reset it.", "Sydetec");
                             }
                             else if (errorTxt == "database error")
                             {
-                                MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
+                                ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
+                        ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
                     }
                 }
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: " + ex.Message, "Sydetec");
+                ShowMessage("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: " + ex.Message, "Sydetec");
             }
         }
 
@@ -281,7 +290,7 @@ namespace SolraTor
                 WebResponse resp = req.GetResponse();
                 if (resp == null)
                 {
-                    DialogResult = MessageBox.Show("There was a problem creating your account.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
+                    DialogResult = ShowMessage("There was a problem creating your account.  Please check your internet connection.  Would you like to try again?", "Sydetec", MessageBoxButtons.YesNo);
                     this.Close();
                 }
                 else
@@ -304,15 +313,15 @@ namespace SolraTor
                             // server sent it.
                             if (result.errorTxt == "DB Failure")
                             {
-                                MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
+                                ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
                             }
                             else if (result.errorTxt != null)
                             {
-                                MessageBox.Show(result.errorTxt, "Sydetec");
+                                ShowMessage(result.errorTxt, "Sydetec");
                             }
                             else
                             {
-                                MessageBox.Show("There was an error verifying your account. We recommend that you begin the account creation process again.");
+                                ShowMessage("There was an error verifying your account. We recommend that you begin the account creation process again.");
                             }
                         }
 
@@ -325,14 +334,14 @@ namespace SolraTor
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
+                        ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
                     }
                 }
 
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: " + ex.Message, "Sydetec");
+                ShowMessage("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: " + ex.Message, "Sydetec");
             }
         }
         void webWorker_verify_ProgressChanged(object sender, ProgressChangedEventArgs e)
