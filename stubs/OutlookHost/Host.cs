@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Windows.Threading;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools.Outlook;
 using OutlookStandIn;
@@ -36,6 +37,16 @@ namespace OutlookHost
                 System.Windows.Forms.Application.ThreadException += (s, e) => Echo("error: " + Describe(e.Exception));
                 ui = new Control();
                 GC.KeepAlive(ui.Handle);
+                // Outlook's message loop also runs the work queued on the thread's WPF dispatcher; Mono's
+                // dispatcher runs it only inside a frame, so a timer pushes one that ends once the queue is done.
+                var pump = new System.Windows.Forms.Timer { Interval = 50 };
+                pump.Tick += (s, e) =>
+                {
+                    var frame = new DispatcherFrame();
+                    Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                    Dispatcher.PushFrame(frame);
+                };
+                pump.Start();
                 ready.Set();
                 System.Windows.Forms.Application.Run();
             });

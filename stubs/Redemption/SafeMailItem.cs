@@ -60,8 +60,8 @@ namespace Redemption
 
         public string RTFBody
         {
-            get => Mail.RTFBody;
-            set => Mail.RTFBody = value;
+            get => System.Text.Encoding.ASCII.GetString(Mail.RTFBody);
+            set => Mail.RTFBody = System.Text.Encoding.ASCII.GetBytes(value);
         }
 
         public string SenderEmailAddress => Mail.SenderEmailAddress;

@@ -40,7 +40,7 @@ namespace OutlookStandIn
                 }
             }
             MimeEntity body = item.BodyFormat == OlBodyFormat.olFormatHTML ? new MultipartAlternative { Text("plain", item.Body), Text("html", item.HTMLBody) }
-                : item.BodyFormat == OlBodyFormat.olFormatRichText ? Text("rtf", item.RTFBody) : Text("plain", item.Body);
+                : item.BodyFormat == OlBodyFormat.olFormatRichText ? Text("rtf", item.Rtf) : Text("plain", item.Body);
             var files = item.attachments.Snapshot();
             if (files.Count > 0)
             {
@@ -117,7 +117,7 @@ namespace OutlookStandIn
             if (msg.HtmlBody != null)
                 item.HTMLBody = msg.HtmlBody;
             else if (rtf != null)
-                item.RTFBody = rtf.Text;
+                item.RTFBody = System.Text.Encoding.ASCII.GetBytes(rtf.Text);
             else
                 item.Body = msg.TextBody ?? "";
             foreach (var a in msg.Attachments.OfType<MimePart>())

@@ -115,22 +115,25 @@ namespace OutlookStandIn
             }
         }
 
+        // As in Outlook, the RTF comes and goes as a byte array.
         public dynamic RTFBody
         {
-            get => format == OlBodyFormat.olFormatRichText ? body : TextToRtf(Body);
+            get => Encoding.ASCII.GetBytes(Rtf);
             set
             {
                 format = OlBodyFormat.olFormatRichText;
-                body = (string)value ?? "";
+                body = Encoding.ASCII.GetString((byte[])value ?? new byte[0]);
             }
         }
+
+        internal string Rtf => format == OlBodyFormat.olFormatRichText ? body : TextToRtf(Body);
 
         public OlBodyFormat BodyFormat
         {
             get => format;
             set
             {
-                string b = value == OlBodyFormat.olFormatHTML ? HTMLBody : value == OlBodyFormat.olFormatRichText ? (string)RTFBody : Body;
+                string b = value == OlBodyFormat.olFormatHTML ? HTMLBody : value == OlBodyFormat.olFormatRichText ? Rtf : Body;
                 format = value;
                 body = b;
             }
