@@ -181,6 +181,8 @@ namespace SolraTor
                                 }
                                 catch (Exception ex)
                                 {
+                                    // The labels are applied again on the next pass.
+                                    mailInProcess[messageID] = mailInProcStatus.AwaitLabel;
                                 }
                             }
                             else if (mailInProcess[messageID] == mailInProcStatus.Done)
@@ -257,7 +259,7 @@ namespace SolraTor
                         // Done, so later events return early.
                         if (!NeedsProperties(m, messageID))
                         {
-                            mailInProcess.Add(messageID, mailInProcStatus.Done);
+                            mailInProcess[messageID] = mailInProcStatus.Done;
                             return;
                         }
                         if (MailVerified(m, logFile))
@@ -265,16 +267,19 @@ namespace SolraTor
                             bool needsProperties = NeedsProperties(m, messageID);
                             if (OathMail.Client.Config.ConfigHandler.GetUserProxyAction(GetSMTPAddress(ol)) && needsProperties)
                             {
-                                mailInProcess.Add(messageID, mailInProcStatus.AwaitLabel);
+                                mailInProcess[messageID] = mailInProcStatus.AwaitLabel;
                                 // Recording AwaitLabel before re-entering sends the nested call
                                 // down the labelling branch instead of back here.
                                 OnNewMailEx(EntryIDCollection);
                             }
                             else if (needsProperties)
                             {
-                                // Writing the verified header before re-entering keeps the nested
-                                // call from contacting the server again for this message.
+                                // The verified header is cleared and AwaitLabel recorded before
+                                // re-entering, so the nested call does not come back here: it
+                                // labels a message still verified by its transport headers and
+                                // sends any other back for verification.
                                 SetHeader(verified_key_name, ref m, "", messageID, logFile);
+                                mailInProcess[messageID] = mailInProcStatus.AwaitLabel;
                                 OnNewMailEx(EntryIDCollection);
                             }
                             return;
@@ -283,7 +288,7 @@ namespace SolraTor
                         {
                             if (OathMail.Client.Config.ConfigHandler.GetUserProxyAction(GetSMTPAddress(ol)))
                             {
-                                mailInProcess.Add(messageID, mailInProcStatus.InHeader);
+                                mailInProcess[messageID] = mailInProcStatus.InHeader;
                                 try
                                 {
                                     // With the proxy action on, placeholder headers are written
@@ -697,6 +702,8 @@ namespace SolraTor
                                                     // with the original display name shown to the user.
                                                     var attach = (Microsoft.Office.Interop.Outlook.Attachment)mAttachments.Add(path, System.Type.Missing, System.Type.Missing, attachment.DisplayName);
                                                     if (attach != null && System.Runtime.InteropServices.Marshal.IsComObject((object)attach)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)attach);
+                                                    // The item holds its own copy of the file once it is added.
+                                                    Directory.Delete(dir, true);
                                                 }
                                             }
                                             // After decryption, the body and format come from the
@@ -909,11 +916,12 @@ namespace SolraTor
                     {
                         // If the save fails, the message is put back into an Await state and shown
                         // with the awaiting label. It is then closed and changes are discarded, so
-                        // a later event can process it again.
+                        // a later event can process it again. The states were already moved on
+                        // above: a verified message is AwaitLabel and a labelled one Done.
                         switch (mailInProcess[messageID])
                         {
-                            case mailInProcStatus.InHeader: mailInProcess[messageID] = mailInProcStatus.AwaitHeader; break;
-                            case mailInProcStatus.InLabel: mailInProcess[messageID] = mailInProcStatus.AwaitLabel; break;
+                            case mailInProcStatus.AwaitLabel: mailInProcess[messageID] = mailInProcStatus.AwaitHeader; break;
+                            case mailInProcStatus.Done: mailInProcess[messageID] = mailInProcStatus.AwaitLabel; break;
                         }
                         ReplaceCategory(ref m, verifying_label, awaiting_label, false, Microsoft.Office.Interop.Outlook.OlCategoryColor.olCategoryColorBlack);
                         try { m.Save(); } catch { }

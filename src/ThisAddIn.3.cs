@@ -201,8 +201,15 @@ namespace SolraTor
                                     
                                     // A folder looked up here is released in the finally block; a
                                     // folder passed in by the caller is left for the caller to
-                                    // release.
-                                    spamMAPIFolder = Globals.ThisAddIn.Application.Session.Folders["Untrusted"];
+                                    // release. The lookup throws while there is no such folder:
+                                    // the move makes it.
+                                    try
+                                    {
+                                        spamMAPIFolder = Globals.ThisAddIn.Application.Session.Folders["Untrusted"];
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
                                     spamFolderSet = true;
 
                                 }
@@ -342,7 +349,7 @@ namespace SolraTor
                                 //in Outlook.  We don't support this
 
 
-                string[] _result = { key, ConfigHandler.GetAccessSecret(email) };
+                string[] _result = { ConfigHandler.GetAccessToken(email), ConfigHandler.GetAccessSecret(email) };
                 return _result;
             }
             string[] result = { key, ConfigHandler.GetAccessSecret(email) };
@@ -541,7 +548,7 @@ namespace SolraTor
                                             case 3: //Rich Text
                                                 rmail.RTFBody = body;
                                                 mail.BodyFormat = OlBodyFormat.olFormatRichText;
-                                                mail.RTFBody = body;
+                                                mail.RTFBody = System.Text.Encoding.ASCII.GetBytes(body);
                                                 break;
 
                                             case 0: //Unspecified

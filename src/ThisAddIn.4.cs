@@ -40,7 +40,8 @@ namespace SolraTor
                 object nsObj = namespace1.MAPIOBJECT;
                 sess.MAPIOBJECT = nsObj;
 
-                sitem = sess.GetRDOObjectFromOutlookObject(mail);
+                sitem = RedemptionLoader.new_SafeMailItem();
+                sitem.Item = mail;
                 disposeSitem = true;
 
                 // The session keeps its own reference to the MAPI object, so the local reference
@@ -116,9 +117,7 @@ namespace SolraTor
                             accountType = Outlook.OlAccountType.olOtherAccount;
                             break;
                         case rdoAccountType.atExchange:
-                            // The Exchange case reads UserName through the LDAP account type, so
-                            // the value depends on that cast succeeding for an Exchange account.
-                            email = (rdoaccount as RDOLDAPAccount).UserName;
+                            email = (rdoaccount as RDOExchangeAccount).CurrentUser.SMTPAddress;
                             accountType = Outlook.OlAccountType.olExchange;
                             break;
                         default:
@@ -236,7 +235,7 @@ namespace SolraTor
                             accountType = Outlook.OlAccountType.olOtherAccount;
                             break;
                         case rdoAccountType.atExchange:
-                            email = (rdoaccount as RDOLDAPAccount).UserName;
+                            email = (rdoaccount as RDOExchangeAccount).CurrentUser.SMTPAddress;
                             accountType = Outlook.OlAccountType.olExchange;
                             break;
                         default:
@@ -273,8 +272,7 @@ namespace SolraTor
             Outlook.PropertyAccessor pa = mailItem.PropertyAccessor;
             try
             {
-                 // Mail that has no transport headers can make this call throw; that is not caught
-                 // here.
+                 // Mail that has no transport headers makes this call throw; it has no id (below).
                  String result = (string)pa.GetProperty(TransportMessageHeadersSchema);
 
                  // find beginning of msgid in properties
@@ -283,10 +281,7 @@ namespace SolraTor
                  // The search ignores case on a lowered copy, and the index is then used on the
                  // original text, which is valid because ToLower keeps the same length there.
                  String headersResultLower = result.ToLower();
-                 // The Contains test omits the colon, so a header that contains "message-id" but
-                 // not "message-id:" gives idx -1, and IndexOf below would throw for that start
-                 // index.
-                 if (headersResultLower.Contains("message-id"))
+                 if (headersResultLower.Contains("message-id:"))
                      idx = headersResultLower.IndexOf("message-id:");
                  else 
                      return null;
@@ -307,6 +302,10 @@ namespace SolraTor
                  String messageId = result.Substring(msgStartIdx,msgEndIdx-msgStartIdx+1);
                  return messageId;
     
+            }
+            catch (COMException)
+            {
+                return null;
             }
             finally
             {

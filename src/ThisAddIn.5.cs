@@ -136,6 +136,7 @@ namespace SolraTor
             rSession.MAPIOBJECT = Application.Session.MAPIOBJECT;
             RDOMail rMail = rSession.GetRDOObjectFromOutlookObject((_MailItem)mail);
             rMail.Subject = subject;
+            rMail.Save();
             return true;
         }
 
@@ -569,6 +570,9 @@ namespace SolraTor
                                     // An item that throws is counted, so a failure raises the
                                     // unverified total instead of hiding a message.
                                     cnt++;
+                                }
+                                finally
+                                {
                                     if (item != null && Marshal.IsComObject(item))
                                         Marshal.ReleaseComObject(item);
                                 }

@@ -206,7 +206,7 @@ namespace SolraTor
                 if (threadLogFile != null) threadLogFile.WriteLine("[" + DateTime.Now.ToString() + "]Line: " + s);
                 string str2 = s.Trim();
 
-                if (str2.ToLower().StartsWith(header.ToLower()))
+                if (str2.ToLower().StartsWith(header.ToLower() + ":"))
                 {
                     FoundCorrectHeaderLine = true;
                     if (!string.IsNullOrEmpty(message))
@@ -236,6 +236,9 @@ namespace SolraTor
                 }
 
             }
+            // The last header block has no following header to end it.
+            if (!string.IsNullOrEmpty(message))
+                retVals.AddFirst(message);
             return retVals.ToArray();
         }
 
@@ -377,7 +380,7 @@ namespace SolraTor
 
                 else
                 {
-                    mail.Categories = mail.Categories.Replace(category, "");
+                    mail.Categories = WithoutCategory(mail.Categories, category);
 
                     mail.Categories += ", " + category;
                 }
@@ -410,7 +413,7 @@ namespace SolraTor
 
                 else
                 {
-                    mail.Categories.Replace(category, "");
+                    mail.Categories = WithoutCategory(mail.Categories, category);
 
                     mail.Categories = category + ", " + mail.Categories;
                 }
@@ -427,7 +430,16 @@ namespace SolraTor
             if (index == -1)
                 return;
 
-            mail.Categories = mail.Categories.Remove(index, category.Length);
+            mail.Categories = WithoutCategory(mail.Categories, category);
+        }
+
+        /// <summary>
+        /// The categories without the one named, compared by whole name: Outlook keeps them as a
+        /// comma-separated list, and "Untrusted" or "Trusted partners" are not "Trusted".
+        /// </summary>
+        private static string WithoutCategory(string categories, string category)
+        {
+            return string.Join(", ", categories.Split(',').Select(c => c.Trim()).Where(c => c.Length > 0 && c != category));
         }
 
         /// <param name="color">If it does not exist, set this as the color of the new category</param>
@@ -457,7 +469,7 @@ namespace SolraTor
                 {
                     mail.Categories.Replace(newCategory, ""); //shouldn't be necessary
 
-                    mail.Categories = mail.Categories.Replace(oldCategory, newCategory);
+                    mail.Categories = string.Join(", ", mail.Categories.Split(',').Select(c => c.Trim() == oldCategory ? newCategory : c.Trim()));
                 }
             }
 
@@ -466,7 +478,7 @@ namespace SolraTor
 
         public static bool HasCategory(MailItem mail, string category)
         {
-            return (mail.Categories != null) ? mail.Categories.Contains(category) : false;
+            return (mail.Categories != null) ? mail.Categories.Split(',').Any(c => c.Trim() == category) : false;
         }
 
         public void SetHeader(string header, ref MailItem mail, string newval, string dictVal = null, System.IO.StreamWriter threadLogFile = null)
@@ -526,9 +538,9 @@ namespace SolraTor
 
                     if (threadLogFile != null) threadLogFile.WriteLine("Line: " + s);
                     string str2 = s.Trim();
-                    if (str2.ToLower().StartsWith(header))
+                    if (str2.ToLower().StartsWith(header.ToLower()))
                     {
-                        messageID = str2.Substring(header.Length).Trim();
+                        messageID = str2.Substring(header.Length + 1).Trim();
 
                         break;
                     }
@@ -537,7 +549,7 @@ namespace SolraTor
 
             if (threadLogFile != null)
                 threadLogFile.WriteLine("Looking for " + header + "; got " + messageID);
-            return header;
+            return messageID;
         }
     }
 }

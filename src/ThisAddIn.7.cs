@@ -41,7 +41,7 @@ namespace SolraTor
             if ((int)fold.DefaultItemType == 0 && !exclusions.Contains(fold.EntryID) &&
                 !fold.FolderPath.Contains(@"[Gmail]\All Mail"))
             {
-                gblFolders.Add(fold.EntryID, true);
+                gblFolders[fold.EntryID] = true;
             }
 
             foreach (Outlook.Folder subf in fold.Folders)
@@ -88,7 +88,10 @@ namespace SolraTor
 
             for (int i=1;i<=items.Count;i++)
             {
-                Outlook.MailItem mit = items[i];
+                // Reports and meeting requests in the folder are not mail.
+                Outlook.MailItem mit = items[i] as Outlook.MailItem;
+                if (mit == null)
+                    continue;
                 var dict_val = GetDictVal(ref mit, null);
 
                 if (thLog != null)
@@ -187,7 +190,7 @@ namespace SolraTor
                 var thatMail = (RDOMail)sess.GetRDOObjectFromOutlookObject(mail);
                 RDOAccount acct = thatMail.Account;
                 string incomingServer = null, outgoingServer = null;
-                switch (mail.SendUsingAccount.AccountType)
+                switch (mail.SendUsingAccount?.AccountType)
                 {
                     case OlAccountType.olExchange:
                         incomingServer = ((RDOExchangeAccount)acct).PrimaryStore.ServerName;
@@ -555,7 +558,15 @@ namespace SolraTor
             //Have to move it around, otherwise they wouldn't have a way to see the message.  Keeping it in Inbox would
             // open it up to spoofing.
 
-            Outlook.MAPIFolder untrusted = Application.Session.Folders["Untrusted"];
+            // Outlook's folder lookup throws for a name it does not have.
+            Outlook.MAPIFolder untrusted = null;
+            try
+            {
+                untrusted = Application.Session.Folders["Untrusted"];
+            }
+            catch (System.Exception)
+            {
+            }
             if (untrusted == null)
             {
                 //Different accounts have different root folders, cannot assume the root was gotten correctly.  

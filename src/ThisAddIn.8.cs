@@ -228,7 +228,22 @@ namespace SolraTor
                                 mailQTries.Add(item.Value, 1);
                             }
 
-                            MailItem mi = (MailItem)Application.Session.GetItemFromID(item.Value);
+                            MailItem mi;
+                            try
+                            {
+                                mi = (MailItem)Application.Session.GetItemFromID(item.Value);
+                            }
+                            catch (Exception)
+                            {
+                                // Deleted or moved since it was queued: the entry is dropped.
+                                lock (mailQLock)
+                                {
+                                    mailQueue.Remove(item);
+                                    mailQTries.Remove(item.Value);
+                                    cnt = mailQueue.Count;
+                                }
+                                continue;
+                            }
                             string mailID = GetDictVal(ref mi, null);
                             // After more than 10 passes, with the service up, the item is dropped
                             // from every queue structure. The lower bound is pulled back to just
@@ -241,8 +256,10 @@ namespace SolraTor
                                     mailQueue.Remove(item);
                                     queued.Remove(mailID);
                                     mailQTries.Remove(item.Value);
+                                    cnt = mailQueue.Count;
                                 }
                                 if (item.Key <= threadLowerBound) threadLowerBound = item.Key.AddTicks(-1);
+                                if (mi != null && System.Runtime.InteropServices.Marshal.IsComObject(mi)) System.Runtime.InteropServices.Marshal.ReleaseComObject(mi);
                             }
                             else
                             {

@@ -56,11 +56,10 @@ namespace SolraTor
                 if (!gblFolders.TryGetValue(folderObj.EntryID, out var doesExist))
                 {
                     var exclFolders = new List<string>();
-                    // When TryGetValue fails, exclFolders is set to null, so the Contains check
-                    // only runs once the lookup has succeeded. As written, StandardFolderAdd is
-                    // reached only when the account has no exclude entry at all.
+                    // The Contains check runs only once the lookup has succeeded, so an account
+                    // without an exclude entry, or a folder made since its entry, registers them.
                     if (!folderExcludes.TryGetValue(GetSMTPAddress(acct), out exclFolders)
-                        && (exclFolders == null || !exclFolders.Contains(folderObj.EntryID)))
+                        || !exclFolders.Contains(folderObj.EntryID))
                     {
                         StandardFolderAdd(acct);
                     }
@@ -211,11 +210,11 @@ namespace SolraTor
                 }
                 finally
                 {
-                    // mail is declared outside the loop, so after a failed lookup it still holds
-                    // the previous item. IsComObject then returns false for that already released
-                    // reference only if the runtime wrapper is gone, which it may not be.
+                    // mail is declared outside the loop, so it is cleared once released: a failed
+                    // lookup of the next ID must not release the previous item again.
                     if (mail != null && Marshal.IsComObject(mail))
                         Marshal.ReleaseComObject(mail);
+                    mail = null;
                 }
                 // The worker is signalled for every ID, including ones that failed.
                 mailQMRE.Set();

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -62,12 +63,27 @@ namespace SolraTor.Tests
             }
             // Carol's account is not active: her mail went out unstamped.
             Assert.Null(Header(Find(Carol + "/Sent Items", carol), "X-om-authkey"));
+
+            // Without a sender the service cannot rate a mail: past ten tries the queue lets it go
+            // and its worker waits again instead of spinning.
+            var file = Path.Combine(svc.Root, Guid.NewGuid().ToString("N") + ".eml");
+            File.WriteAllText(file, "To: " + Bob + "\r\nSubject: " + Unique("No sender") + "\r\n\r\nHello\r\n");
+            Run("deliver " + Bob + " " + file);
+            Run("receive");
+            Thread.Sleep(5000);
+            var process = Process.GetCurrentProcess();
+            TimeSpan before = process.TotalProcessorTime;
+            Thread.Sleep(3000);
+            process.Refresh();
+            Assert.True(process.TotalProcessorTime - before < TimeSpan.FromSeconds(1.5), "busy for " + (process.TotalProcessorTime - before));
         }
 
         [Fact]
         public void Job02_WithTheServiceDownMailAwaitsAndIsRetried()
         {
-            string subject = Unique("Service down");
+            string gone = Unique("Deleted while queued"), subject = Unique("Service down");
+            Run("compose " + Alice + " " + Bob + " \"" + gone + "\" hi");
+            Run("send");
             Run("compose " + Alice + " " + Bob + " \"" + subject + "\" hi");
             Run("send");
             svc.Stop();
@@ -80,6 +96,9 @@ namespace SolraTor.Tests
                 Thread.Sleep(1500);
                 Assert.Equal("Awaiting", mail.Categories);
                 Assert.Null(Header(mail, "X-OM-Reputation"));
+                // The older mail, first in the queue, is deleted for good: the queue drops it.
+                Find(Bob + "/Inbox", gone).Delete();
+                Find(Bob + "/Deleted Items", gone).Delete();
             }
             finally
             {
@@ -88,6 +107,55 @@ namespace SolraTor.Tests
             // Retried until the service answers; past 10 tries the queue lets it go and the
             // background rescan (bw, pumped every 60 s) queues it again.
             WaitFor(() => mail.Categories == "xx, Trusted", 90);
+        }
+
+        [Fact]
+        public void Job02_MailVerifiedByAProxyIsLabelledFromItsHeaders()
+        {
+            // Stamped verified by a proxy mail server, while the account's proxy action is off.
+            string stamped = Unique("Stamped by the server");
+            Deliver(Carol, Bob, stamped, "X-om-verified: VERIFIED_KEY_PLACEHOLDER\r\nX-OM-Reputation: Trusted\r\nX-OM-Country: DE\r\n");
+            Run("receive");
+            var mail = Find(Bob + "/Inbox", stamped);
+            WaitFor(() => mail.Categories == "DE, Trusted");
+
+            // The proxy action turned on while a mail awaits the service: the proxy's headers go on.
+            string key = ConfigHandler.RegPath + @"\" + Bob, waiting = Unique("Awaiting the proxy");
+            svc.Stop();
+            try
+            {
+                Deliver(Alice, Bob, waiting);
+                Run("receive");
+                var awaiting = Find(Bob + "/Inbox", waiting);
+                WaitFor(() => awaiting.Categories == "Awaiting");
+                Thread.Sleep(1500);
+                NSDK.Registry.I.Write(ConfigHandler.WritableHKCU, key, "ProxyActionDefault", "1");
+                WaitFor(() => Header(awaiting, "X-OM-Reputation") == "Not Verified");
+            }
+            finally
+            {
+                NSDK.Registry.I.Write(ConfigHandler.WritableHKCU, key, "ProxyActionDefault", null);
+                svc.Start();
+            }
+            // A mail the service verifies marks it up again for the tests that follow.
+            var up = Send(Alice, Bob, Unique("Up again"));
+            WaitFor(() => up.Categories == "xx, Trusted");
+        }
+
+        [Fact]
+        public void LabelsAreMatchedByWholeCategoryName()
+        {
+            var addIn = (ThisAddIn)host.Loader.AddIn;
+            Microsoft.Office.Interop.Outlook.MailItem mail = host.App.CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem);
+            mail.Categories = "Awaiting reply";
+            addIn.AddCategory(ref mail, "Awaiting");
+            Assert.Equal("Awaiting reply, Awaiting", mail.Categories);
+            addIn.AddCategoryFirst(ref mail, "xx");
+            addIn.AddCategoryFirst(ref mail, "xx");
+            addIn.ReplaceCategory(ref mail, "Awaiting", "Verifying...");
+            Assert.Equal("xx, Awaiting reply, Verifying...", mail.Categories);
+            addIn.RemoveCategory(ref mail, "Awaiting");
+            Assert.Equal("xx, Awaiting reply, Verifying...", mail.Categories);
         }
 
         [Fact]
@@ -128,6 +196,19 @@ namespace SolraTor.Tests
                 Run("select " + Erin + "/Inbox " + (inbox.IndexOf(mails[0]) + 1) + " " + (inbox.IndexOf(mails[1]) + 1));
                 Run("click btnVerify");
                 WaitFor(() => mails.All(m => m.Categories == "xx, Trusted"));
+
+                // A folder made after the account's folders were registered is registered too.
+                string three = Unique("Verify three"), projects = Unique("Projects").Replace(' ', '-');
+                Run("compose " + Alice + " " + Erin + " \"" + three + "\" hi");
+                Run("send");
+                ConfigHandler.SetActive(Erin, false);
+                Run("receive");
+                var moved = Find(Erin + "/Inbox", three);
+                moved.Move(host.App.Session.Folders[Erin].Folders["Inbox"].Folders.Add(projects));
+                ConfigHandler.SetActive(Erin, true);
+                Run("select " + Erin + "/Inbox/" + projects + " 1");
+                Run("click btnVerify");
+                WaitFor(() => moved.Categories == "xx, Trusted");
             }
             finally
             {
