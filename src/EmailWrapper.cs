@@ -542,9 +542,9 @@ namespace SolraTor
             {
                 int userPropIndex = sitem.GetIDsFromNames(PS_INTERNET_HEADERS, "X-om-signed");
                 userPropIndex |= PT_STRING8;
-                sitem.Fields[userPropIndex] = (email == null) ? "encrypted" : email;
+                sitem.Fields[userPropIndex] = (email == null) ? "signed" : email;
                 if (hashHeaders != null)
-                    hashHeaders[userPropIndex] = (email == null) ? "encrypted" : email;
+                    hashHeaders[userPropIndex] = (email == null) ? "signed" : email;
                 int userPathPropIndex = sitem.GetIDsFromNames(PS_INTERNET_HEADERS, "X-om-sgn-path");
                 userPathPropIndex |= PT_STRING8;
                 sitem.Fields[userPathPropIndex] = intermediateFile ?? "";
@@ -1211,7 +1211,7 @@ namespace SolraTor
                                 // For rich text the body string is written as RTF on both objects.
                                 sitem.RTFBody = newBody;
                                 mail.BodyFormat = OlBodyFormat.olFormatRichText;
-                                mail.RTFBody = newBody;
+                                mail.RTFBody = System.Text.Encoding.ASCII.GetBytes(newBody);
                                 break;
                             case (int)OlBodyFormat.olFormatUnspecified:
                             // An unknown or unspecified format writes only the plain body on the
@@ -1420,7 +1420,7 @@ namespace SolraTor
                             case (int)OlBodyFormat.olFormatRichText:
                                 sitem.RTFBody = newBody;
                                 mail.BodyFormat = OlBodyFormat.olFormatRichText;
-                                mail.RTFBody = newBody;
+                                mail.RTFBody = System.Text.Encoding.ASCII.GetBytes(newBody);
                                 break;
                             case (int)OlBodyFormat.olFormatUnspecified:
                             default:
@@ -1442,9 +1442,11 @@ namespace SolraTor
                     sitem.Save();
                     mail.Save();
 
+                    // The thread runs the search itself, as its own new dispatcher would (Mono's
+                    // Invoke runs it and never returns).
                     System.Threading.Thread t = new System.Threading.Thread(delegate ()
                     {
-                        System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action(delegate ()
+                        new System.Action(delegate ()
                         {
                             System.IO.StreamWriter _logFile = null;
                             Microsoft.Office.Interop.Outlook.MailItem _mail = null;
@@ -1467,8 +1469,9 @@ namespace SolraTor
                             {
                                 MailViewRegion.DoFormRegionShowing(_mail, _logFile);
                             }
-                        }));
+                        }).Invoke();
                     });
+                    t.Start();
 
                     modified = true;
                 }
@@ -1656,7 +1659,7 @@ namespace SolraTor
                             case (int)OlBodyFormat.olFormatRichText:
                                 sitem.RTFBody = newBody;
                                 mail.BodyFormat = OlBodyFormat.olFormatRichText;
-                                mail.RTFBody = newBody;
+                                mail.RTFBody = System.Text.Encoding.ASCII.GetBytes(newBody);
                                 break;
                             case (int)OlBodyFormat.olFormatUnspecified:
                             default:
@@ -1679,9 +1682,11 @@ namespace SolraTor
                         mail.Save();
                     }
 
+                    // The thread runs the search itself, as its own new dispatcher would (Mono's
+                    // Invoke runs it and never returns).
                     System.Threading.Thread t = new System.Threading.Thread(delegate ()
                     {
-                        System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action(delegate ()
+                        new System.Action(delegate ()
                         {
                             System.IO.StreamWriter _logFile = null;
                             Microsoft.Office.Interop.Outlook.MailItem _mail = null;
@@ -1699,8 +1704,9 @@ namespace SolraTor
                             {
                                 MailViewRegion.DoFormRegionShowing(_mail, _logFile);
                             }
-                        }));
+                        }).Invoke();
                     });
+                    t.Start();
 
                     modified = true;
                 }

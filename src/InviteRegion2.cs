@@ -27,6 +27,7 @@ namespace SolraTor
                     Enabled = true;
                     OutlookFormRegion.Visible = true;
                     chkDefPersMsg.Checked = !string.IsNullOrEmpty(ConfigHandler.GetPersonalMessage(address));
+                    chkAutoSend.Checked = ConfigHandler.GetAutoInvite(address);
 
                     int inv = ConfigHandler.GetInvitesRemaining(address);
                     // A negative count is not shown, leaving the label empty.

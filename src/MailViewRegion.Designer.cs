@@ -257,7 +257,7 @@ namespace SolraTor
                                 accountType = Outlook.OlAccountType.olOtherAccount;
                                 break;
                             case Redemption.rdoAccountType.atExchange:
-                                accountAddress = (rdoAccount as Redemption.RDOLDAPAccount).UserName;
+                                accountAddress = (rdoAccount as Redemption.RDOExchangeAccount).CurrentUser.SMTPAddress;
                                 accountType = Outlook.OlAccountType.olExchange;
                                 break;
                             default:

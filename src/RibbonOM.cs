@@ -100,6 +100,11 @@ namespace SolraTor
                     OathMail.Client.OMPClient Client = new OathMail.Client.OMPClient();
 
                     BlackListSenderResponse rsp = Client.BlackListSender(yourEmail, senderEmail);
+                    if (rsp.Error != VerifyKeyResponseError.NoError)
+                    {
+                        MessageBox.Show("Sydetec could not blacklist " + senderEmail + ": " + rsp.ErrorText, "Sydetec");
+                        return;
+                    }
                     MessageToGo mbox = new MessageToGo() { Email = senderEmail, Action = "Blacklisted...", Duration = TimeSpan.FromSeconds(5) };
                     mbox.Show();
                 }
@@ -121,6 +126,11 @@ namespace SolraTor
                     OathMail.Client.OMPClient Client = new OathMail.Client.OMPClient();
 
                     WhiteListSenderResponse rsp = Client.WhiteListSender(yourEmail, senderEmail);
+                    if (rsp.Error != VerifyKeyResponseError.NoError)
+                    {
+                        MessageBox.Show("Sydetec could not whitelist " + senderEmail + ": " + rsp.ErrorText, "Sydetec");
+                        return;
+                    }
                     MessageToGo mbox = new MessageToGo() { Email = senderEmail, Action = "Whitelisted...", Duration = TimeSpan.FromSeconds(5) };
                     mbox.Show();
                 }
@@ -325,7 +335,7 @@ namespace SolraTor
                                 break;
                             case OlBodyFormat.olFormatRichText:
                                 format = 3;
-                                body = mail.RTFBody;
+                                body = System.Text.Encoding.ASCII.GetString(mail.RTFBody);
                                 break;
                             case OlBodyFormat.olFormatUnspecified:
                             default:
@@ -671,33 +681,43 @@ namespace SolraTor
 
                 Dispatcher currentThreadDispatcher = Dispatcher.CurrentDispatcher;
 
-                // The queueing runs on a background thread, so the ribbon callback returns right
-                // away. Any failure inside the thread is swallowed.
+                // The queueing is handed from a background thread to the UI thread's dispatcher, so
+                // the ribbon callback returns right away and the Outlook objects are used on the
+                // thread they belong to. Any failure inside is swallowed.
                 Thread thread = new Thread(() =>
                 {
                     System.Threading.Thread.Sleep(10);
                     StreamWriter wrt = null;
 
-                    try
+                    currentThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new System.Action(() =>
                     {
-                        var set = false;
-                        // Items in the selection that are not mail become null through the "as"
-                        // cast and are still passed to AddToQueue.
-                        for(i = 1; i <= selection.Count; i++)
+                        try
                         {
-                            var mail = (selection[i] as MailItem);
-                            set = true;
-                            Globals.ThisAddIn.AddToQueue(ref mail);
-                        }
-                        // The wait handle is signalled once, after the whole selection has been
-                        // queued, and only when at least one item was looked at.
-                        if(set)
-                            ThisAddIn.mailQMRE.Set();
+                            var set = false;
+                            // Items in the selection that are not mail become null through the "as"
+                            // cast; AddToQueue fails for them and the next item is queued.
+                            for(i = 1; i <= selection.Count; i++)
+                            {
+                                var mail = (selection[i] as MailItem);
+                                set = true;
+                                try
+                                {
+                                    Globals.ThisAddIn.AddToQueue(ref mail);
+                                }
+                                catch(Exception)
+                                {
+                                }
+                            }
+                            // The wait handle is signalled once, after the whole selection has been
+                            // queued, and only when at least one item was looked at.
+                            if(set)
+                                ThisAddIn.mailQMRE.Set();
                         
-                    }
-                    catch(Exception)
-                    {
-                    }
+                        }
+                        catch(Exception)
+                        {
+                        }
+                    }));
                 });
 
                 // Start the thread
@@ -1012,8 +1032,9 @@ namespace SolraTor
                 if(s != null && Marshal.IsComObject(s)) Marshal.ReleaseComObject(s);
                 if(ribbon_mail != null && Marshal.IsComObject(ribbon_mail)) Marshal.ReleaseComObject(ribbon_mail);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("The invite could not be sent: " + ex.Message, "Sydetec");
             }
         }
 

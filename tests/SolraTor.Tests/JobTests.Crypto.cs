@@ -14,13 +14,14 @@ namespace SolraTor.Tests
         private const string Secret = "The secret body";
 
         /// <summary>Composes a mail (from Alice unless told) with notes.txt attached and clicks Send Encrypted (Signing first if asked).</summary>
-        private string SendEncrypted(string to, string subject, bool signing = false, string html = null, string from = Alice)
+        private string SendEncrypted(string to, string subject, bool signing = false, string html = null, string from = Alice, bool rtf = false)
         {
             var file = Path.Combine(svc.Root, "notes.txt");
             File.WriteAllText(file, "attached secret");
             Run("compose " + from + " " + to + " \"" + subject + "\" " + Secret);
             Run("attach " + file);
             if (html != null) ((MailItem)host.App.OpenInspectors.Last().CurrentItem).HTMLBody = html;
+            if (rtf) ((MailItem)host.App.OpenInspectors.Last().CurrentItem).BodyFormat = OlBodyFormat.olFormatRichText;
             if (signing) Run("click tglSigning");
             return Run("click btnSendEncrypted");
         }
@@ -103,6 +104,14 @@ namespace SolraTor.Tests
             Assert.Equal("notes.txt", Names(mail));
             Assert.Equal(Bob, Header(mail, "X-om-encrypted"));
             Assert.Equal("True", Header(mail, "X-om-decrypted"));
+
+            // A rich text mail: its RTF body is encrypted, restored at Bob's and in Alice's Sent Items.
+            string rich = Unique("Decrypt rich text");
+            SendEncrypted(Bob, rich, rtf: true);
+            var rtfMail = Arrived(Bob, rich);
+            Assert.Equal(OlBodyFormat.olFormatRichText, rtfMail.BodyFormat);
+            Assert.Equal(Secret, rtfMail.Body);
+            Assert.Equal(Secret, Find(Alice + "/Sent Items", rich).Body);
         }
 
         [Fact]

@@ -70,9 +70,19 @@ namespace SolraTor.Tests
                 Assert.DoesNotContain("window opened", Run("click btnMainInvite"));
                 Run("receive");
                 Assert.Equal(2, Items(Carol + "/Inbox").Count(m => m.Body.Contains(text)));
+
+                // With no mail selected the invite, from the first active account, has no recipient
+                // and is shown for editing; closing it keeps that account's auto-invite.
+                ConfigHandler.SetAutoInvite(Alice, true);
+                Run("select " + Bob + "/Inbox");
+                Run("click btnMainInvite");
+                Run("press OK");
+                Run("close");
+                Assert.True(ConfigHandler.GetAutoInvite(Alice));
             }
             finally
             {
+                ConfigHandler.SetAutoInvite(Alice, false);
                 ConfigHandler.SetAutoInvite(Bob, false);
                 ConfigHandler.SetPersonalMessage(Bob, "");
             }
@@ -187,6 +197,11 @@ namespace SolraTor.Tests
                 Assert.Contains("form regions: MailViewRegion", Run("press Yes"));
                 Assert.Contains("label: Trust this sender? Invite them to Sydetec using the button above.", Run("dialogs"));
                 Run("close");
+
+                // A category of the user's own is not the Trusted label, whatever its name holds.
+                mail.Categories += ", Trusted partners";
+                Assert.Contains("window opened: \"Sydetec Warning\" (modal)", Open(Bob + "/Inbox", mail.Subject));
+                Assert.Contains("cancelled", Run("press No"));
             }
             finally
             {
