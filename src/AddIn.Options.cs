@@ -314,7 +314,8 @@ namespace SolraTor
             }
             ConfigHandler.SetActive(currentAccount, true);
             RefreshEmails();
-            lstAccounts.Items[omIndex].Selected = true;
+            if (omIndex < lstAccounts.Items.Count)
+                lstAccounts.Items[omIndex].Selected = true;
             LoadSelectedEmail();
         }
 
@@ -349,7 +350,10 @@ namespace SolraTor
 
         private void _updateOMPassButton_Click(object sender, EventArgs e)
         {
-            string currentUser = lstAccounts.SelectedItems[0].SubItems[1].Text;
+            if (lstAccounts.SelectedItems.Count == 0) return;
+            // The settings are keyed by the account's address; column 1 is its display name.
+            string currentUser = Globals.ThisAddIn.GetSMTPAddress(Globals.ThisAddIn.Application.Session.Accounts[lstAccounts.SelectedItems[0].SubItems[1].Text]);
+            int omIndex = lstAccounts.SelectedIndices[0];
             currentUser = currentUser ?? gblEmail;
             currentUser = currentUser ?? "";
             var dlg = new AccountSetup();
@@ -362,19 +366,22 @@ namespace SolraTor
                 {
                     Email = dlg.UserName,
                     Username = dlg.UserName,
+                    AccessToken = dlg.AccessToken,
+                    AccessSecret = dlg.AccessSecret,
                     DontAskAgain = dlg.DontAksAgain
                 });
                 RefreshEmails();
-                // RefreshEmails cleared the selection, so this line relies on a row being selected
-                // again before it runs.
-                lstAccounts.SelectedItems[0].SubItems[1].Text = dlg.UserName;
+                // RefreshEmails cleared the selection: the updated account's row is selected again.
+                if (omIndex < lstAccounts.Items.Count)
+                    lstAccounts.Items[omIndex].Selected = true;
                 LoadSelectedEmail();
             }
         }
 
         private void _viewPublicKeyButton_Click(object sender, EventArgs e)
         {
-            string currentUser = lstAccounts.SelectedItems[0].SubItems[1].Text;
+            if (lstAccounts.SelectedItems.Count == 0) return;
+            string currentUser = Globals.ThisAddIn.GetSMTPAddress(Globals.ThisAddIn.Application.Session.Accounts[lstAccounts.SelectedItems[0].SubItems[1].Text]);
             currentUser = currentUser ?? gblEmail;
             currentUser = currentUser ?? "";
             if (string.IsNullOrWhiteSpace(currentUser)) return;

@@ -177,11 +177,15 @@ namespace SolraTor
             if (UseProxy) { this.DialogResult = System.Windows.Forms.DialogResult.OK; return; } else {
                 setFormBusy(true);
 
-                // start the timer here.
+                // start the timer here. Its handlers are wired once, however often OK is pressed,
+                // and a timer still winding down from the last request keeps running.
+                webTimer.DoWork -= new DoWorkEventHandler(webTimer_DoWork);
+                webTimer.ProgressChanged -= new ProgressChangedEventHandler(webTimer_ProgressChanged);
+                webTimer.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(webTimer_RunWorkerCompleted);
                 webTimer.DoWork += new DoWorkEventHandler(webTimer_DoWork);
                 webTimer.ProgressChanged += new ProgressChangedEventHandler(webTimer_ProgressChanged);
                 webTimer.RunWorkerCompleted += new RunWorkerCompletedEventHandler(webTimer_RunWorkerCompleted);
-                webTimer.RunWorkerAsync();
+                if (!webTimer.IsBusy) webTimer.RunWorkerAsync();
   
                 // The argument order is fixed: [0] email, [1] password, and [2] the confirmation
                 // in create mode only. The create-account worker reads args[2] and would throw
@@ -615,7 +619,7 @@ namespace SolraTor
         private void setFormBusy(bool isBusy)
         {
             btnSend.Enabled = !isBusy;
-            lnkForgot.Visible = !isBusy;
+            lnkForgot.Visible = !isBusy && !IsCreateMode;
             lnkCreate.Visible = !isBusy;
             cmbEmails.Enabled = !isBusy;
             txtPass.Enabled = !isBusy;

@@ -325,8 +325,8 @@ namespace SolraTor
                             }
                         }
 
-                        // Every failure path reports 51 after its message box, so the dialog
-                        // closes once the user dismisses the message.
+                        // Every failure path, the failed request included, reports 51 after its
+                        // message box, so the dialog closes once the user dismisses the message.
                         if(!result.success)
                         {
                             webWorker.ReportProgress(51);
@@ -335,6 +335,7 @@ namespace SolraTor
                     catch (Exception ex)
                     {
                         ShowMessage("Sydetec services are currently experiencing technical difficulties.  Please try again later.", "Sydetec");
+                        webWorker.ReportProgress(51);
                     }
                 }
 
@@ -342,6 +343,7 @@ namespace SolraTor
             catch (Exception ex)
             {
                 ShowMessage("Sydetec was unable to get a response from the server.  Please try again later.\r\nReason: " + ex.Message, "Sydetec");
+                webWorker.ReportProgress(51);
             }
         }
         void webWorker_verify_ProgressChanged(object sender, ProgressChangedEventArgs e)
