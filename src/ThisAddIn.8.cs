@@ -29,7 +29,8 @@ namespace SolraTor
 
         /// <summary>
         /// Static defaults for log paths, header name and category labels. mre starts unsignalled,
-        /// so the folder scan in bw waits for the first pump in bz before it runs.
+        /// so the folder scan in FolderScanThread waits for the first pump in CheckPumpThread
+        /// before it runs.
         /// </summary>
         static ThisAddIn()
         {
@@ -51,7 +52,7 @@ namespace SolraTor
         /// backlog. With more than 10 queued items the event is reset so its waiters block, and at
         /// 10 or fewer it is set again.
         /// </summary>
-        private void br()
+        private void SortMailQueue()
         {
             try
             {
@@ -109,24 +110,24 @@ namespace SolraTor
         /// <summary>
         /// Comparison that orders queue entries by key time, earliest first.
         /// </summary>
-        private static int bs(KeyValuePair<DateTime, string> d1, KeyValuePair<DateTime, string> d2) => d1.Key.CompareTo(d2.Key);
+        private static int CompareQueueEntries(KeyValuePair<DateTime, string> d1, KeyValuePair<DateTime, string> d2) => d1.Key.CompareTo(d2.Key);
 
-        private static string bt(string x) => "<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>";
+        private static string WrapInDiv(string x) => "<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>";
 
-        private static string bu(string x) => "<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>";
+        private static string WrapLineInDiv(string x) => "<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>";
 
-        private static string bv(string x) => "<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>";
+        private static string LineToDiv(string x) => "<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>";
 
         /// <summary>
         /// Folder scan loop. Each signal of mre runs FolderListDateRange from threadLowerBound to
         /// now. The inner loop repeats while blnMailInProcess is set to true again during the scan,
         /// so mail arriving mid-scan gets another pass.
         /// </summary>
-        private void bw()
+        private void FolderScanThread()
         {
             while (true)
             {
-                StreamWriter ah = null;
+                StreamWriter thLog = null;
                 try
                 {
                     mre.WaitOne();
@@ -148,7 +149,7 @@ namespace SolraTor
                             blnMailInProcess = false;
                             tmpLowerBound = threadLowerBound;
                             tmpNow = DateTime.Now;
-                            ret = FolderListDateRange(tmpLowerBound, tmpNow, true, ref tmpUpperBound, ah);
+                            ret = FolderListDateRange(tmpLowerBound, tmpNow, true, ref tmpUpperBound, thLog);
                         }
 
                         // The lower bound moves forward and is persisted only when the scan
@@ -175,7 +176,7 @@ namespace SolraTor
         /// Queue worker. It works on a snapshot of mailQueue copied under the lock, so COM calls
         /// per item run without holding mailQLock.
         /// </summary>
-        private void bx()
+        private void MailQueueThread()
         {
             #region Modqueue thread
 
@@ -247,8 +248,8 @@ namespace SolraTor
                             string mailID = GetDictVal(ref mi, null);
                             // After more than 10 passes, with the service up, the item is dropped
                             // from every queue structure. The lower bound is pulled back to just
-                            // before its time, as the scan in bw starts after the bound, so the
-                            // scan picks it up again.
+                            // before its time, as the scan in FolderScanThread starts after the
+                            // bound, so the scan picks it up again.
                             if ((tries > 10) && masUp)
                             {
                                 lock (mailQLock)
@@ -269,8 +270,8 @@ namespace SolraTor
                                     header = (header == null) ? "" : header;
                                     mailInProcStatus mps = mailInProcStatus.Zero;
 
-                                    // Same backlog gate as in br: more than 10 queued items blocks
-                                    // oldCheckerBlockerMRE waiters.
+                                    // Same backlog gate as in SortMailQueue: more than 10 queued
+                                    // items blocks oldCheckerBlockerMRE waiters.
                                     if (mailQueue.Count > 10)
                                     {
                                         oldCheckerBlockerMRE.Reset();
@@ -408,7 +409,7 @@ namespace SolraTor
         /// Pump. Every checkInterval it wakes both the folder scan and the queue worker, so neither
         /// depends only on events.
         /// </summary>
-        private void bz()
+        private void CheckPumpThread()
         {
             #region mreCheckPump
             while (true)
@@ -424,7 +425,7 @@ namespace SolraTor
         /// Moves candidate entry IDs into the real queue. Items that are not mail and IDs that fail
         /// to resolve are discarded.
         /// </summary>
-        private void ca()
+        private void PossibleMailThread()
         {
             #region mqPossibleThread
             while (true)
@@ -454,7 +455,7 @@ namespace SolraTor
             #endregion
         }
 
-        private void cb()
+        private void StartSendAndReceive()
         {
             Application.Session.SendAndReceive(false);
         }
@@ -463,7 +464,7 @@ namespace SolraTor
         /// Recipient reporter. Nothing is sent while masUp is false, and the entries stay in
         /// msgrcpts until a later signal.
         /// </summary>
-        private void cc()
+        private void RecipientReportThread()
         {
             #region sendrcpt threadage HAHAHA
 

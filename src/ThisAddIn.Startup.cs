@@ -81,7 +81,7 @@ namespace SolraTor
                 sentItems.Add(items);
             }
 
-            foreach (ThreadStart worker in new ThreadStart[] { bw, bx, bz, ca, cc })
+            foreach (ThreadStart worker in new ThreadStart[] { FolderScanThread, MailQueueThread, CheckPumpThread, PossibleMailThread, RecipientReportThread })
                 new Thread(worker) { IsBackground = true }.Start();
         }
 
@@ -142,7 +142,7 @@ namespace SolraTor
             test.Subject = "Sydetec proxy test";
             SetHeader("x_om_proxy_test", ref test, "true");
             test.Send();
-            cb();
+            StartSendAndReceive();
         }
     }
 }
