@@ -61,18 +61,17 @@ namespace SolraTor
                             tw.Save();
                             tw.Apply();
                         }
-                        if (vf != null && System.Runtime.InteropServices.Marshal.IsComObject((object)vf)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)vf);
+                        if (vf != null && System.Runtime.InteropServices.Marshal.IsComObject(vf)) System.Runtime.InteropServices.Marshal.ReleaseComObject(vf);
                     }
                     catch
                     {
                     }
-                    if (e != null && System.Runtime.InteropServices.Marshal.IsComObject((object)e)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)e);
-                    if (tw != null && System.Runtime.InteropServices.Marshal.IsComObject((object)tw)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)tw);
+                    if (e != null && System.Runtime.InteropServices.Marshal.IsComObject(e)) System.Runtime.InteropServices.Marshal.ReleaseComObject(e);
+                    if (tw != null && System.Runtime.InteropServices.Marshal.IsComObject(tw)) System.Runtime.InteropServices.Marshal.ReleaseComObject(tw);
                     if (m != null)
                     {
-                        var ms = m;
                         // AddFields is called with the Categories field.
-                        EmailWrapper.AddFields(ms, new string[] { "Categories" }, false);
+                        EmailWrapper.AddFields(m, new string[] { "Categories" }, false);
                     }
                     Redemption.SafeMailItem smi = Redemption.RedemptionLoader.new_SafeMailItem();
                     smi.Item = m;
@@ -242,9 +241,9 @@ namespace SolraTor
                                 OnNewMailEx(m.EntryID);
                                 try
                                 {
-                                    if (ns != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ns)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ns);
-                                    if (m != null && System.Runtime.InteropServices.Marshal.IsComObject((object)m)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)m);
-                                    if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ol);
+                                    if (ns != null && System.Runtime.InteropServices.Marshal.IsComObject(ns)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+                                    if (m != null && System.Runtime.InteropServices.Marshal.IsComObject(m)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m);
+                                    if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject(ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ol);
                                 }
                                 catch
                                 {
@@ -340,7 +339,7 @@ namespace SolraTor
                                         {
                                             senderEmailAddress = GetRecipientEmailAddress(m);
                                             if (senderEmailAddress == null)
-                                                senderEmailAddress = GetRecipientEmailAddress2(m);
+                                                senderEmailAddress = GetReceivedByEmailAddress(m);
                                         }
                                         else
                                         {
@@ -460,8 +459,8 @@ namespace SolraTor
                                         if (ol.AccountType != Microsoft.Office.Interop.Outlook.OlAccountType.olPop3)
                                             m.Save();
 
-                                        if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ol);
-                                        if (m != null && System.Runtime.InteropServices.Marshal.IsComObject((object)m)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)m);
+                                        if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject(ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ol);
+                                        if (m != null && System.Runtime.InteropServices.Marshal.IsComObject(m)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m);
 
                                         return;
                                     }
@@ -614,7 +613,7 @@ namespace SolraTor
                                                     // Each attachment wrapper is released inside the
                                                     // loop, so no COM references pile up when there are
                                                     // many attachments.
-                                                    if (rda != null && System.Runtime.InteropServices.Marshal.IsComObject((object)rda)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)rda);
+                                                    if (rda != null && System.Runtime.InteropServices.Marshal.IsComObject(rda)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rda);
                                                 }
                                             }
                                         }
@@ -632,7 +631,7 @@ namespace SolraTor
                                         encryptedFile = null;
                                     }
 
-                                    string so;
+                                    string intermediateFile;
                                     if (signatureFile != null)
                                     {
                                         isSigned = true;
@@ -642,12 +641,12 @@ namespace SolraTor
                                             smiForID.SenderEmailAddress,
                                             smiForID.Body,
                                             signatureFile,
-                                            out so
+                                            out intermediateFile
                                         );
 
                                         if (verifyResult)
                                         {
-                                            EmailWrapper.AddSignedProperties(m, rm, senderEmailAddress, so, true, true, namedProperties);
+                                            EmailWrapper.AddSignedProperties(m, rm, senderEmailAddress, intermediateFile, true, true, namedProperties);
                                         }
                                     }
                                     if (encryptedFile != null)
@@ -659,7 +658,7 @@ namespace SolraTor
                                             senderEmailAddress,
                                             senderEmailAddress,
                                             encryptedFile,
-                                            out so
+                                            out intermediateFile
                                         );
                                         if (es2 != null)
                                         {
@@ -700,8 +699,8 @@ namespace SolraTor
                                                     NSDK.FileUtilities.I.Write2BinaryFile(attachment.Bytes, path);
                                                     // The attachment is added through the Outlook item,
                                                     // with the original display name shown to the user.
-                                                    var attach = (Microsoft.Office.Interop.Outlook.Attachment)mAttachments.Add(path, System.Type.Missing, System.Type.Missing, attachment.DisplayName);
-                                                    if (attach != null && System.Runtime.InteropServices.Marshal.IsComObject((object)attach)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)attach);
+                                                    var attach = mAttachments.Add(path, System.Type.Missing, System.Type.Missing, attachment.DisplayName);
+                                                    if (attach != null && System.Runtime.InteropServices.Marshal.IsComObject(attach)) System.Runtime.InteropServices.Marshal.ReleaseComObject(attach);
                                                     // The item holds its own copy of the file once it is added.
                                                     Directory.Delete(dir, true);
                                                 }
@@ -710,13 +709,12 @@ namespace SolraTor
                                             // decrypted content. If decryption failed, the body
                                             // read earlier is written back in its original format.
                                             BodyFormat = es2.Format;
-                                            string newbody2 = es2.Body;
-                                            newBody = newbody2;
-                                            EmailWrapper.AddEncryptedProperties(m, smiForID, senderEmailAddress, so, true, true, namedProperties);
+                                            newBody = es2.Body;
+                                            EmailWrapper.AddEncryptedProperties(m, smiForID, senderEmailAddress, intermediateFile, true, true, namedProperties);
                                         }
                                         else
                                         {
-                                            EmailWrapper.AddEncryptedProperties(m, smiForID, senderEmailAddress, so, false, true, namedProperties);
+                                            EmailWrapper.AddEncryptedProperties(m, smiForID, senderEmailAddress, intermediateFile, false, true, namedProperties);
                                         }
                                         // The body is written to both the Redemption item and the
                                         // Outlook item, and the Outlook format is set before its
@@ -797,7 +795,7 @@ namespace SolraTor
                         // returns.
                         if (olAccountType == Microsoft.Office.Interop.Outlook.OlAccountType.olImap && !OathMail.Client.Config.ConfigHandler.GetUserProxyAction(GetSMTPAddress(ol)))
                         {
-                            bool telaffuz = _handleNewMailEx;
+                            bool previousHandleNewMailEx = _handleNewMailEx;
                             try
                             {
                                 // Handling is switched off while the item is fetched again and
@@ -809,15 +807,15 @@ namespace SolraTor
                                 // before it is fetched again by entry id, so the new fetch does
                                 // not reuse these objects. The locals are then set to null so the
                                 // code after this branch cannot touch released objects.
-                                if (attachments != null && System.Runtime.InteropServices.Marshal.IsComObject((object)attachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)attachments);
-                                if (mAttachments != null && System.Runtime.InteropServices.Marshal.IsComObject((object)mAttachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)mAttachments);
+                                if (attachments != null && System.Runtime.InteropServices.Marshal.IsComObject(attachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject(attachments);
+                                if (mAttachments != null && System.Runtime.InteropServices.Marshal.IsComObject(mAttachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject(mAttachments);
 
-                                if (acct != null && System.Runtime.InteropServices.Marshal.IsComObject((object)acct)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)acct);
-                                if (accounts != null && System.Runtime.InteropServices.Marshal.IsComObject((object)accounts)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)accounts);
-                                if (smiForID != null && System.Runtime.InteropServices.Marshal.IsComObject((object)smiForID)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)smiForID);
-                                if (s != null && System.Runtime.InteropServices.Marshal.IsComObject((object)s)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)s);
-                                if (ns != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ns)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ns);
-                                if (mo != null && System.Runtime.InteropServices.Marshal.IsComObject((object)mo)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)mo);
+                                if (acct != null && System.Runtime.InteropServices.Marshal.IsComObject(acct)) System.Runtime.InteropServices.Marshal.ReleaseComObject(acct);
+                                if (accounts != null && System.Runtime.InteropServices.Marshal.IsComObject(accounts)) System.Runtime.InteropServices.Marshal.ReleaseComObject(accounts);
+                                if (smiForID != null && System.Runtime.InteropServices.Marshal.IsComObject(smiForID)) System.Runtime.InteropServices.Marshal.ReleaseComObject(smiForID);
+                                if (s != null && System.Runtime.InteropServices.Marshal.IsComObject(s)) System.Runtime.InteropServices.Marshal.ReleaseComObject(s);
+                                if (ns != null && System.Runtime.InteropServices.Marshal.IsComObject(ns)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+                                if (mo != null && System.Runtime.InteropServices.Marshal.IsComObject(mo)) System.Runtime.InteropServices.Marshal.ReleaseComObject(mo);
                                 attachments = null;
                                 mAttachments = null;
                                 acct = null;
@@ -835,13 +833,13 @@ namespace SolraTor
                                 try
                                 {
                                     Microsoft.Office.Interop.Outlook.MailItem retrievedItem = ns2.GetItemFromID(EntryIDCollection, System.Reflection.Missing.Value);
-                                    Microsoft.Office.Interop.Outlook.MAPIFolder inbox1 = GetMailJunkFolder(retrievedItem, ns2);
+                                    Microsoft.Office.Interop.Outlook.MAPIFolder junkFolder = GetMailJunkFolder(retrievedItem, ns2);
                                     try
                                     {
                                         // When the untrusted handler acts on the message, the
                                         // state is moved on and the method returns, so no form
                                         // region is shown and the item is not saved here.
-                                        if (HandleUntrusted(retrievedItem, omCreds, inbox1))
+                                        if (HandleUntrusted(retrievedItem, omCreds, junkFolder))
                                         {
                                             switch (mailInProcess[messageID])
                                             {
@@ -866,8 +864,8 @@ namespace SolraTor
                                     }
                                     finally
                                     {
-                                        if (retrievedItem != null && System.Runtime.InteropServices.Marshal.IsComObject((object)retrievedItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)retrievedItem);
-                                        if (inbox1 != null && System.Runtime.InteropServices.Marshal.IsComObject((object)inbox1)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)inbox1);
+                                        if (retrievedItem != null && System.Runtime.InteropServices.Marshal.IsComObject(retrievedItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject(retrievedItem);
+                                        if (junkFolder != null && System.Runtime.InteropServices.Marshal.IsComObject(junkFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(junkFolder);
                                     }
                                 }
                                 catch (Exception ex)
@@ -876,7 +874,7 @@ namespace SolraTor
                                 }
                                 finally
                                 {
-                                    if (ns2 != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ns2)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ns2);
+                                    if (ns2 != null && System.Runtime.InteropServices.Marshal.IsComObject(ns2)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ns2);
                                 }
                             }
                             catch (Exception ex)
@@ -885,7 +883,7 @@ namespace SolraTor
                             }
                             finally
                             {
-                                _handleNewMailEx = telaffuz;
+                                _handleNewMailEx = previousHandleNewMailEx;
                             }
                             mre.Set();
                             switch (mailInProcess[messageID])
@@ -894,8 +892,8 @@ namespace SolraTor
                                 case mailInProcStatus.InLabel: mailInProcess[messageID] = mailInProcStatus.Done; break;
                             }
                             m.Save();
-                            if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ol);
-                            if (m != null && System.Runtime.InteropServices.Marshal.IsComObject((object)m)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)m);
+                            if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject(ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ol);
+                            if (m != null && System.Runtime.InteropServices.Marshal.IsComObject(m)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m);
 
                             return;
                         }
@@ -909,7 +907,7 @@ namespace SolraTor
                             m.Save();
                         else
                             smiForID.Item.Save();
-                        if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ol);
+                        if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject(ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ol);
 
                     }
                     catch (Exception ex)
@@ -926,20 +924,20 @@ namespace SolraTor
                         ReplaceCategory(ref m, verifying_label, awaiting_label, false, Microsoft.Office.Interop.Outlook.OlCategoryColor.olCategoryColorBlack);
                         try { m.Save(); } catch { }
                         m.Close(Microsoft.Office.Interop.Outlook.OlInspectorClose.olDiscard);
-                        if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ol);
-                        if (m != null && System.Runtime.InteropServices.Marshal.IsComObject((object)m)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)m);
+                        if (ol != null && System.Runtime.InteropServices.Marshal.IsComObject(ol)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ol);
+                        if (m != null && System.Runtime.InteropServices.Marshal.IsComObject(m)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m);
 
                         return;
                     }
 
-                    if (attachments != null && System.Runtime.InteropServices.Marshal.IsComObject((object)attachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)attachments);
-                    if (mAttachments != null && System.Runtime.InteropServices.Marshal.IsComObject((object)mAttachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)mAttachments);
-                    if (acct != null && System.Runtime.InteropServices.Marshal.IsComObject((object)acct)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)acct);
-                    if (accounts != null && System.Runtime.InteropServices.Marshal.IsComObject((object)accounts)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)accounts);
-                    if (smiForID != null && System.Runtime.InteropServices.Marshal.IsComObject((object)smiForID)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)smiForID);
-                    if (s != null && System.Runtime.InteropServices.Marshal.IsComObject((object)s)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)s);
-                    if (ns != null && System.Runtime.InteropServices.Marshal.IsComObject((object)ns)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)ns);
-                    if (mo != null && System.Runtime.InteropServices.Marshal.IsComObject((object)mo)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)mo);
+                    if (attachments != null && System.Runtime.InteropServices.Marshal.IsComObject(attachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject(attachments);
+                    if (mAttachments != null && System.Runtime.InteropServices.Marshal.IsComObject(mAttachments)) System.Runtime.InteropServices.Marshal.ReleaseComObject(mAttachments);
+                    if (acct != null && System.Runtime.InteropServices.Marshal.IsComObject(acct)) System.Runtime.InteropServices.Marshal.ReleaseComObject(acct);
+                    if (accounts != null && System.Runtime.InteropServices.Marshal.IsComObject(accounts)) System.Runtime.InteropServices.Marshal.ReleaseComObject(accounts);
+                    if (smiForID != null && System.Runtime.InteropServices.Marshal.IsComObject(smiForID)) System.Runtime.InteropServices.Marshal.ReleaseComObject(smiForID);
+                    if (s != null && System.Runtime.InteropServices.Marshal.IsComObject(s)) System.Runtime.InteropServices.Marshal.ReleaseComObject(s);
+                    if (ns != null && System.Runtime.InteropServices.Marshal.IsComObject(ns)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+                    if (mo != null && System.Runtime.InteropServices.Marshal.IsComObject(mo)) System.Runtime.InteropServices.Marshal.ReleaseComObject(mo);
 
                     switch (mailInProcess[messageID])
                     {
@@ -954,7 +952,7 @@ namespace SolraTor
                         HandleUntrusted(m, omCreds, null);
                     }
 
-                    if (m != null && System.Runtime.InteropServices.Marshal.IsComObject((object)m)) System.Runtime.InteropServices.Marshal.ReleaseComObject((object)m);
+                    if (m != null && System.Runtime.InteropServices.Marshal.IsComObject(m)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m);
                 }
             }
         }

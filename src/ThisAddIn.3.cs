@@ -90,20 +90,20 @@ namespace SolraTor
 
                 if(!outOfInvites)
                 {
-                    GetInviteResponse ss = new OMPClient().GetInvite(sender, email);
+                    GetInviteResponse inviteResponse = new OMPClient().GetInvite(sender, email);
                     // The recipient who first hits the limit is reported but gets no mail, and
                     // outOfInvites keeps every later recipient from reaching the server.
-                    if (ss.Error == VerifyKeyResponseError.OutOfInvites)
+                    if (inviteResponse.Error == VerifyKeyResponseError.OutOfInvites)
                     {
                         exceedsInvites.AddLast(email);
                         outOfInvites = true;
                         continue;
                     }                        
                     
-                    invitetext = ss.InviteText;
+                    invitetext = inviteResponse.InviteText;
                     // Only the last server reply counts; with three invitees and replies of 4, 3
                     // and 2, the stored count is 2.
-                    remaining = ss.Remaining;                    
+                    remaining = inviteResponse.Remaining;                    
 
 
                     
@@ -260,12 +260,12 @@ namespace SolraTor
                         if (outlookAccount.DisplayName == rAccount.Name)
                         {
 
-                            Store store = (Store)outlookAccount.DeliveryStore;
+                            Store store = outlookAccount.DeliveryStore;
                             try
                             {                              
                                 // Only the first account with a matching name is used; the break
                                 // leaves the loop after its store is released.
-                                junk = (MAPIFolder)store.GetDefaultFolder(OlDefaultFolders.olFolderJunk);
+                                junk = store.GetDefaultFolder(OlDefaultFolders.olFolderJunk);
 
                             }
                             finally

@@ -35,7 +35,7 @@ namespace SolraTor
             if (sitem == null)
             {
                 //REDEMPTION
-                sess = (RDOSession)RedemptionLoader.new_RDOSession();
+                sess = RedemptionLoader.new_RDOSession();
 
                 object nsObj = namespace1.MAPIOBJECT;
                 sess.MAPIOBJECT = nsObj;
@@ -52,7 +52,7 @@ namespace SolraTor
             }
             else {
                 //REDEMPTION
-                sess = (RDOSession)RedemptionLoader.new_RDOSession();
+                sess = RedemptionLoader.new_RDOSession();
                 
                 // Here sess is replaced by the object returned for the namespace, so disposeSitem
                 // stays false and the finally block never releases it.
@@ -170,7 +170,7 @@ namespace SolraTor
             if (sitem == null)
             {
                 //REDEMPTION
-                RDOSession sess = (RDOSession)RedemptionLoader.new_RDOSession();
+                RDOSession sess = RedemptionLoader.new_RDOSession();
 
                 object nsObj = namespace1.MAPIOBJECT;
                 sess.MAPIOBJECT = nsObj;

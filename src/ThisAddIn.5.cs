@@ -39,7 +39,7 @@ namespace SolraTor
                 var mapi = nSpace.MAPIOBJECT;
                 rSession.MAPIOBJECT = mapi;
 
-                RDOMail rMail = rSession.GetRDOObjectFromOutlookObject((_MailItem)mail);
+                RDOMail rMail = rSession.GetRDOObjectFromOutlookObject(mail);
 
                 String mid = GetMessageID(rMail);
                 if (rMail != null && Marshal.IsComObject(rMail))
@@ -134,7 +134,7 @@ namespace SolraTor
         {
             RDOSession rSession = RedemptionLoader.new_RDOSession();
             rSession.MAPIOBJECT = Application.Session.MAPIOBJECT;
-            RDOMail rMail = rSession.GetRDOObjectFromOutlookObject((_MailItem)mail);
+            RDOMail rMail = rSession.GetRDOObjectFromOutlookObject(mail);
             rMail.Subject = subject;
             rMail.Save();
             return true;
@@ -393,12 +393,11 @@ namespace SolraTor
                             else
                             {
                                 string rd = FindHeader("x-om-rcvd-date", mail, dictVal, sw);
-                                string strVal = rd;
                                 DateTime dtVal;
                                 // A message outside the range by ReceivedTime is still processed
                                 // when its x-om-rcvd-date header parses to a time after start,
                                 // with no upper bound on that header time.
-                                if (!String.IsNullOrWhiteSpace(rd) && DateTime.TryParse(strVal, out dtVal) && dtVal > start)
+                                if (!String.IsNullOrWhiteSpace(rd) && DateTime.TryParse(rd, out dtVal) && dtVal > start)
                                 {
                                     f(mail, sw);
                                 }
@@ -511,8 +510,8 @@ namespace SolraTor
                                     // all watched folders.
                                     if (item.ReceivedTime > topMost)
                                         topMost = item.ReceivedTime;
-                                    string foo = item.SenderEmailAddress;
-                                    string baah = GetSenderSMTPAddress(item);
+                                    string senderAddress = item.SenderEmailAddress;
+                                    string senderSMTP = GetSenderSMTPAddress(item);
 
 
                                     string dictVal = GetDictVal(ref item, null);

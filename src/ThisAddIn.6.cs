@@ -42,8 +42,7 @@ namespace SolraTor
             {
                 Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
                 mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-                int tag = 0x007D001E;
-                string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
+                string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
                 if (allHeaders == null) return false;
                 string[] strSplit = allHeaders.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < strSplit.Length; i++)
@@ -106,11 +105,10 @@ namespace SolraTor
                     {
                         Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
                         mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-                        int tag = 0x007D001E;
-                        string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
+                        string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
                         if (allHeaders == null)
                         {
-                            if ((object)dictval == null) return null;
+                            if (dictval == null) return null;
                             else
                             {
                                 lock (headerDictLock) //should prevent race condition
@@ -154,7 +152,7 @@ namespace SolraTor
                     {
                         lock (headerDictLock) //should prevent race condition
                         {
-                            if ((object)dictval != null)
+                            if (dictval != null)
                             {
                                 if (headerDict.ContainsKey(dictval))
                                 {
@@ -195,8 +193,7 @@ namespace SolraTor
 
             Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
             mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-            int tag = 0x007D001E;
-            string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
+            string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
             if (allHeaders == null) return null;
             string[] strSplit = allHeaders.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < strSplit.Length; i++)
@@ -495,7 +492,7 @@ namespace SolraTor
             headerTag = headerTag | tagid;
             safeMailItem[headerTag] = value != null ? value : ""; //this is how you SET the header
 
-            if ((object)dictVal != null)
+            if (dictVal != null)
             {
                 lock (headerDictLock) //should prevent race condition
                 {
@@ -508,7 +505,7 @@ namespace SolraTor
                 }
             }
         }
-        public object GetMessageID1(MailItem mail, StreamWriter threadLogFile = null)
+        public object GetMessageIDFromHeaders(MailItem mail, StreamWriter threadLogFile = null)
         {
             NameSpace nameSpace = Application.Session;
             string header = "Message-ID";
@@ -528,8 +525,7 @@ namespace SolraTor
             {
                 Redemption.MAPIUtils mapiUtils = Redemption.RedemptionLoader.new_MAPIUtils();
                 mapiUtils.MAPIOBJECT = nameSpace.MAPIOBJECT;
-                int tag = 0x007D001E;
-                string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, tag);
+                string allHeaders = (string)mapiUtils.HrGetOneProp(mail.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
                 if (allHeaders == null) return null;
                 string[] strSplit = allHeaders.Split(new Char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < strSplit.Length; i++)

@@ -38,7 +38,7 @@ namespace SolraTor
 
         void RecFolderAdd(Outlook.Folder fold, List<string> exclusions)
         {
-            if ((int)fold.DefaultItemType == 0 && !exclusions.Contains(fold.EntryID) &&
+            if (fold.DefaultItemType == Outlook.OlItemType.olMailItem && !exclusions.Contains(fold.EntryID) &&
                 !fold.FolderPath.Contains(@"[Gmail]\All Mail"))
             {
                 gblFolders[fold.EntryID] = true;
@@ -101,9 +101,9 @@ namespace SolraTor
 
                 //this one compares against x-OM-olrecvd date instead.  That's the time Outlook "received" it locally, it is always pegged to the time
                 // Outlook downloads it, separate from mail server (though we value the latter for comparison unless its missing)
-                string na = FindHeader("x-om-olrecvd", mit, dict_val, thLog) as string;
+                string olrecvd_header = FindHeader("x-om-olrecvd", mit, dict_val, thLog) as string;
                 DateTime rec_olrec;
-                bool hasRecolD = DateTime.TryParse(na, out rec_olrec);
+                bool hasRecolD = DateTime.TryParse(olrecvd_header, out rec_olrec);
 
                 if (thLog != null)
                 {
@@ -318,9 +318,9 @@ namespace SolraTor
             if (state == null)
             {
                 var val = Globals.ThisAddIn.GetDictVal(ref mail);
-                VerifyKeyResponse qj;
-                if (verifykeyResponses.TryGetValue(val, out qj))
-                    state = qj.ToString();
+                VerifyKeyResponse vkr;
+                if (verifykeyResponses.TryGetValue(val, out vkr))
+                    state = vkr.ToString();
                 else state = "";
             }
             //Untrusted messages get about the same status... don't resend those or else when user
@@ -396,7 +396,7 @@ namespace SolraTor
 		/// <summary>
 		/// This version is the VBA compatible one with no safemode dependencies
 		/// </summary>
-		public string GetRecipientEmailAddress2(Microsoft.Office.Interop.Outlook.MailItem mail)
+		public string GetReceivedByEmailAddress(Microsoft.Office.Interop.Outlook.MailItem mail)
         {
             string recip = mail.ReceivedByEntryID;
             Outlook.AddressEntry entry = Application.Session.GetAddressEntryFromID(recip);
@@ -501,7 +501,7 @@ namespace SolraTor
             }
         }
 
-        private string GetSenderSMTPAddress1(Microsoft.Office.Interop.Outlook.MailItem mail)
+        private string GetActualSenderSMTPAddress(Microsoft.Office.Interop.Outlook.MailItem mail)
         {
             const string PR_SMTP_ADDRESS =
                 "http://schemas.microsoft.com/mapi/proptag/0x39FE001E";

@@ -26,7 +26,7 @@ namespace SolraTor
         {
             // The queue, the "queued" set and the try counter are keyed by this value, so it has
             // to be read before any of them are checked.
-            string entryID = GetDictVal(ref mail, logFile);
+            string mailID = GetDictVal(ref mail, logFile);
 
             mailInProcStatus curproc = mailInProcStatus.Zero;
             var folderObj = ((Outlook.MAPIFolder)mail.Parent);
@@ -66,15 +66,15 @@ namespace SolraTor
                 }
                 // Mail goes on the queue only while it is untracked or still waiting on its label
                 // or header. It also needs a sender address and a registered folder.
-                if ((!mailInProcess.TryGetValue(entryID, out curproc)
+                if ((!mailInProcess.TryGetValue(mailID, out curproc)
                     || curproc == mailInProcStatus.AwaitLabel || curproc == mailInProcStatus.AwaitHeader)
-                    && NeedsProperties(mail, entryID)
+                    && NeedsProperties(mail, mailID)
                     && curproc != mailInProcStatus.Done && mail.SenderEmailAddress != null
                     && gblFolders.TryGetValue(folderObj.EntryID, out doesExist))
                 {
                     // The label is set before the mail is queued: the queue worker also wakes on
                     // its own and must not find the mail without it.
-                    if (NeedsProperties(mail, entryID))
+                    if (NeedsProperties(mail, mailID))
                     {
                         if (!HasCategory(mail, verifying_label))
                         {
@@ -87,7 +87,7 @@ namespace SolraTor
                             // If the mail already carries the verifying label but the server says
                             // the reputation is unknown, the label is removed, since no
                             // verification will follow.
-                            string reputation = FindHeader("X-OM-Reputation", mail, entryID);
+                            string reputation = FindHeader("X-OM-Reputation", mail, mailID);
                             if (reputation == null) reputation = "";
                             if (reputation.ToLower().Equals("unknown"))
                             {
@@ -102,12 +102,12 @@ namespace SolraTor
                         // The "queued" set stops duplicate queue entries when the same mail
                         // arrives through more than one event. The try counter starts at 0 only
                         // the first time a mail is seen.
-                        if (!queued.ContainsKey(entryID))
+                        if (!queued.ContainsKey(mailID))
                         {
                             mailQueue.Add(new KeyValuePair<DateTime, string>(
                                     mail.ReceivedTime,
                                     mail.EntryID));
-                            queued.Add(entryID, true);
+                            queued.Add(mailID, true);
                             if (!mailQTries.TryGetValue(mail.EntryID, out var tries))
                             {
                                 mailQTries.Add(mail.EntryID, 0);
@@ -169,7 +169,7 @@ namespace SolraTor
                 {
                     // Mail that is not queued still gets the unknown-reputation check, so a stale
                     // verifying label is cleared.
-                    string reputation = FindHeader("x-om-reputation", mail, entryID);
+                    string reputation = FindHeader("x-om-reputation", mail, mailID);
                     if (reputation == null) reputation = "";
                     if (reputation.ToLower().Equals("unknown")) RemoveCategory(ref mail, verifying_label);
 
@@ -191,8 +191,8 @@ namespace SolraTor
         public void OnNewMailExEx(string EntryIDCollection)
         {
             Outlook.MailItem mail = null;
-            string[] queues = EntryIDCollection.Split(new[] { ',' });
-            foreach (string Q in queues)
+            string[] entryIDs = EntryIDCollection.Split(new[] { ',' });
+            foreach (string entryID in entryIDs)
             {
                 try
                 {
@@ -200,10 +200,10 @@ namespace SolraTor
                     // that ID. The remaining IDs are still processed.
                     mail =
                         (Outlook.MailItem)((Outlook._NameSpace)this.Application.Session)
-                        .GetItemFromID(Q, System.Reflection.Missing.Value);
+                        .GetItemFromID(entryID, System.Reflection.Missing.Value);
                     if (mail.ReceivedTime < threadLowerBound)
                         threadLowerBound = mail.ReceivedTime;
-                    mailQPossible.Enqueue(Q);
+                    mailQPossible.Enqueue(entryID);
                 }
                 catch (Exception)
                 {
@@ -292,7 +292,7 @@ namespace SolraTor
                                 CSMTPAddress = GetRecipientEmailAddress(rItem);
                                 if (CSMTPAddress == null)
                                 {
-                                    CSMTPAddress = GetRecipientEmailAddress2(rItem);
+                                    CSMTPAddress = GetReceivedByEmailAddress(rItem);
                                 }
                             }
                             else
