@@ -209,8 +209,8 @@ namespace SolraTor
                 // session Accounts collection; the SMTP address is the key for every per-account
                 // dictionary.
                 string em = Globals.ThisAddIn.GetSMTPAddress(Globals.ThisAddIn.Application.Session.Accounts[lstAccounts.SelectedItems[0].SubItems[1].Text]);
-                bool account;if(lstAccounts.SelectedItems[0].SubItems[2].Text == "Y") account = true; else account = false;
-                if (!account)
+                bool active;if(lstAccounts.SelectedItems[0].SubItems[2].Text == "Y") active = true; else active = false;
+                if (!active)
                 {
                     grpInvite.Visible = false;
                 }
@@ -232,7 +232,7 @@ namespace SolraTor
                     credentials = null;
 
                 gblEmail = em;
-                gblActive = account;
+                gblActive = active;
             }
         }
         string gblEmail;

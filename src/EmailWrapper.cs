@@ -1048,7 +1048,7 @@ namespace SolraTor
                 int newFormat = 0;
                 byte[] encBytes = null;
                 byte[] sigBytes = null;
-                int numAtmooz = redAttachments.Count;
+                int numAttachments = redAttachments.Count;
                 // The attachment collection is 1-based. If several encrypted attachments match,
                 // the bytes of the last one are kept.
                 for (int i = 1; i <= redAttachments.Count; i++)
@@ -1291,7 +1291,7 @@ namespace SolraTor
                 int newFormat = 0;
                 byte[] encBytes = null;
                 byte[] sigBytes = null;
-                int numAtmooz = redAttachments.Count;
+                int numAttachments = redAttachments.Count;
                 for (int i = 1; i <= redAttachments.Count; i++)
                 {
                     RDOAttachment redAttachment = redAttachments[i];
@@ -1530,7 +1530,7 @@ namespace SolraTor
                 int newFormat = 0;
                 byte[] encBytes = null;
                 byte[] sigBytes = null;
-                int numAtmooz = redAttachments.Count;
+                int numAttachments = redAttachments.Count;
                 for (int i = 1; i <= redAttachments.Count; i++)
                 {
                     RDOAttachment redAttachment = redAttachments[i];

@@ -173,7 +173,7 @@ namespace SolraTor
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(account);
         }
 
-        public static void DoFormRegionShowing1(Outlook.MailItem mail, Label labelStats = null,
+        public static void VerifyAndMarkMail(Outlook.MailItem mail, Label labelStats = null,
             PictureBox pictureSigned = null, PictureBox pictureEncrypted = null,
             PictureBox pictureDecrypted = null, Dictionary<string, EmailInfo> hash = null, StreamWriter logFile = null) 
         {
@@ -512,7 +512,7 @@ namespace SolraTor
                         if (response.Error != OathMail.Client.VerifyKeyResponseError.NoError)
                             return;
 
-                        OathMail.Client.Config.OathMailServerPublicCredentials _arg_res = new OathMail.Client.Config.OathMailServerPublicCredentials()
+                        OathMail.Client.Config.OathMailServerPublicCredentials senderCredentials = new OathMail.Client.Config.OathMailServerPublicCredentials()
                         {
                             Email = safeMail.SenderEmailAddress, // The sender now is the one who sent us back the response
                             Username = safeMail.SenderEmailAddress,
@@ -553,27 +553,27 @@ namespace SolraTor
                             }
                         }
                         #endregion
-                        if (_arg_res != null)
+                        if (senderCredentials != null)
                         {
                             if (labelStats != null)
                                 labelStats.Text = String.Format("{0}, {1}",
-                                    _arg_res.SenderRating.ToString(), _arg_res.Country);
+                                    senderCredentials.SenderRating.ToString(), senderCredentials.Country);
                         }
                         mailVerified = false;
 
-                        if (_arg_res.SenderRating != OathMail.Client.SenderRatingEnum.UNKNOWN)
+                        if (senderCredentials.SenderRating != OathMail.Client.SenderRatingEnum.UNKNOWN)
                         {
                             int prop = safeMail.GetIDsFromNames(
                                 "{00020386-0000-0000-C000-000000000046}",
                                 "X-OM-Reputation");
                             prop |= 0x1E;
-                            safeMail[prop] = _arg_res.SenderRating.ToString();
+                            safeMail[prop] = senderCredentials.SenderRating.ToString();
 
                             prop = safeMail.GetIDsFromNames(
                                 "{00020386-0000-0000-C000-000000000046}",
                                 "X-OM-Country");
                             prop |= 0x1E;
-                            safeMail[prop] = _arg_res.Country ?? "unknown";
+                            safeMail[prop] = senderCredentials.Country ?? "unknown";
 
                             prop = safeMail.GetIDsFromNames(
                                     "{00020386-0000-0000-C000-000000000046}",
@@ -584,7 +584,7 @@ namespace SolraTor
 
                         if (logFile != null) logFile.WriteLine("Saving " + mail.Subject + " " + mail.EntryID);
 
-                        if (_arg_res.SenderRating != OathMail.Client.SenderRatingEnum.UNKNOWN)
+                        if (senderCredentials.SenderRating != OathMail.Client.SenderRatingEnum.UNKNOWN)
                         {
                             if (logFile != null) logFile.WriteLine("Attempting to add column values");
                             if (pictureSigned == null)

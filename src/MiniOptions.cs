@@ -29,8 +29,8 @@ namespace SolraTor
 
         public System.Diagnostics.Process p = new System.Diagnostics.Process();
         bool _fromOptions;
-        string cr;
-        string cs;
+        string accessToken;
+        string accessSecret;
 
         public bool IsCreateMode
         {
@@ -84,10 +84,10 @@ namespace SolraTor
 
 
         public string AccessToken
-        { get { return cr; } set { cr = value; } }
+        { get { return accessToken; } set { accessToken = value; } }
 
         public string AccessSecret
-        { get { return cs; } set { cs = value; } }
+        { get { return accessSecret; } set { accessSecret = value; } }
 
         public bool UseProxy
         {

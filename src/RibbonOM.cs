@@ -60,7 +60,7 @@ namespace SolraTor
                 System.Globalization.RegionInfo region = new System.Globalization.RegionInfo(culture.Name);
                 cCodes[region.TwoLetterISORegionName] = region.EnglishName;
             }
-            new Thread(co) { IsBackground = true }.Start();
+            new Thread(CheckClientVersion) { IsBackground = true }.Start();
         }
 
         private void exp_SelectionChange()
@@ -436,11 +436,11 @@ namespace SolraTor
                                     // Each line of the notice goes into its own div. Both CRLF and
                                     // LF are split, so mixed line endings don't leave stray
                                     // breaks.
-                                    var crapp = enc_message.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
-                                    var qq = string.Join(htmlp, crapp.Select(x => ("<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>")).ToArray());
+                                    var lines = enc_message.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
+                                    var lineDivs = string.Join(htmlp, lines.Select(x => ("<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>")).ToArray());
                                     var http_temp = "<!DOCTYPE html>\n<html>\n";
                                     http_temp += "\n<body style='overflow:hidden'>\n";
-                                    http_temp += "<div style='background-color: rgba(200,200,200,0.5); margin: 5px; padding: 0px; border-top: 1px solid #CCCCCC; border-bottom: 1px solid #CCCCCC; font-family: Calibri, sans-serif;'>" + qq + "</div>";
+                                    http_temp += "<div style='background-color: rgba(200,200,200,0.5); margin: 5px; padding: 0px; border-top: 1px solid #CCCCCC; border-bottom: 1px solid #CCCCCC; font-family: Calibri, sans-serif;'>" + lineDivs + "</div>";
                                     http_temp += "\n</body>\n</html>";
                                     mail.HTMLBody = http_temp;
                                     break;
@@ -766,7 +766,7 @@ namespace SolraTor
             return false;
         }
 
-        public string btnSendInvite_GetLabel1(IRibbonControl ctl)
+        public string btnSendInvite_GetPlaceholderLabel(IRibbonControl ctl)
         {
             return "Hello!";
         }
@@ -800,8 +800,8 @@ namespace SolraTor
                 catch { }
 
                 String PBC_INV_BTN_LABEL = INV_UNT_MAIL_NOT_SELECTED;
-                string Subject = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
-                if(ribbon_mail != null && (Globals.ThisAddIn.FindHeader("x-om-reputation", ribbon_mail, Subject) == "Untrusted") && !ThisAddIn.NeedsProperties(ribbon_mail, Subject)) PBC_INV_BTN_LABEL = INV_UNT_MAIL_SELECTED;
+                string dictVal = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
+                if(ribbon_mail != null && (Globals.ThisAddIn.FindHeader("x-om-reputation", ribbon_mail, dictVal) == "Untrusted") && !ThisAddIn.NeedsProperties(ribbon_mail, dictVal)) PBC_INV_BTN_LABEL = INV_UNT_MAIL_SELECTED;
                 // COM references taken from the selection are released straight away, so Outlook
                 // objects aren't held between ribbon refreshes.
                 if(s != null && Marshal.IsComObject(s)) Marshal.ReleaseComObject(s);
@@ -851,7 +851,7 @@ namespace SolraTor
             return retval;
         }
 
-        public bool btnMainInvite_GetVisible1(IRibbonControl ctl)
+        public bool btnMainInvite_GetVisibleForUntrusted(IRibbonControl ctl)
         {
             bool ret = false;
             Outlook.Selection s = null;
@@ -867,10 +867,10 @@ namespace SolraTor
                     {
 
                         ribbon_mail = s[1] as Outlook.MailItem;
-                        string Subject = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
+                        string dictVal = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
                         acct = ribbon_mail.SendUsingAccount;
 
-                        ret = ThisAddIn.OMActive(acct) && ((Globals.ThisAddIn.FindHeader("x-om-reputation", ribbon_mail, Subject) == "Untrusted") && !ThisAddIn.NeedsProperties(ribbon_mail, Subject));
+                        ret = ThisAddIn.OMActive(acct) && ((Globals.ThisAddIn.FindHeader("x-om-reputation", ribbon_mail, dictVal) == "Untrusted") && !ThisAddIn.NeedsProperties(ribbon_mail, dictVal));
 
                         
                     }
@@ -1142,8 +1142,8 @@ namespace SolraTor
                     if(ribbon_items[1] is Outlook.MailItem) //Mail
                     {
                         ribbon_mail = ribbon_items[1] as Outlook.MailItem;
-                        string Subject = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
-                        string cc = Globals.ThisAddIn.FindHeader("x-om-country", ribbon_mail, Subject);
+                        string dictVal = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
+                        string cc = Globals.ThisAddIn.FindHeader("x-om-country", ribbon_mail, dictVal);
                         string oval;
                         // cCodes is filled from the framework's region data in Ribbon_Load.
                         if(cc != null && cCodes.TryGetValue(cc, out oval)) System.Windows.Forms.MessageBox.Show("This email originated in: " + oval, "Sydetec");
@@ -1176,10 +1176,10 @@ namespace SolraTor
                     if(ribbon_items[1] is Outlook.MailItem) //Mail
                     {
                         ribbon_mail = ribbon_items[1] as Outlook.MailItem;
-                        string Subject = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
+                        string dictVal = Globals.ThisAddIn.GetDictVal(ref ribbon_mail, null);
                         acct = ribbon_mail.SendUsingAccount;
 
-                        ret = ThisAddIn.OMActive(acct) && !ThisAddIn.NeedsProperties(ribbon_mail, Subject);
+                        ret = ThisAddIn.OMActive(acct) && !ThisAddIn.NeedsProperties(ribbon_mail, dictVal);
                     }
                 }
             }
@@ -1202,7 +1202,7 @@ namespace SolraTor
         /// Checks the server for a newer client version. It checks only the first active account
         /// that has no proxy action, and stops after that account whatever the result.
         /// </summary>
-        private void co()
+        private void CheckClientVersion()
         {
             try
             {
@@ -1210,7 +1210,7 @@ namespace SolraTor
 
                 var x = System.Reflection.Assembly.GetExecutingAssembly();
                 var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(x.Location);
-                var crs = info.ProductVersion;
+                var currentVersion = info.ProductVersion;
 
                 foreach(Microsoft.Office.Interop.Outlook.Account account in accounts)
                 {
@@ -1220,20 +1220,20 @@ namespace SolraTor
 
                         // The client identifies itself to the version check with the fixed
                         // platform string "ol2010_64".
-                        var crm = sClient.ClientInfo(Globals.ThisAddIn.GetSMTPAddress(account), "ol2010_64");
+                        var clientInfo = sClient.ClientInfo(Globals.ThisAddIn.GetSMTPAddress(account), "ol2010_64");
 
 
 
                         // Make sure we were successful in acquiring info from the client about the latest release
-                        if(crm.Error == VerifyKeyResponseError.NoError)
+                        if(clientInfo.Error == VerifyKeyResponseError.NoError)
                         {
-                            bool IsNewer = crm.IsNewer(crs);
+                            bool IsNewer = clientInfo.IsNewer(currentVersion);
             
                             // Check the latest release against what we have...if the provided value is newer
                             if(IsNewer == true)
                             {
                                 // New version was available-notify the user.
-                                UpdateForm vb = new UpdateForm("A new version of the Sydetec Plugin for Outlook 2010 has become available. It can be downloaded by visiting http://" + crm.Url);
+                                UpdateForm vb = new UpdateForm("A new version of the Sydetec Plugin for Outlook 2010 has become available. It can be downloaded by visiting http://" + clientInfo.Url);
                                 vb.ShowDialog();
                             }
                             else

@@ -14,7 +14,7 @@ namespace SolraTor.Properties
             }
         }
 
-        // The art is missing: a blank 16x16 placeholder unless the resx gets an image of this name.
+        // A blank 16x16 bitmap is returned unless the resx has an image of this name.
         internal static System.Drawing.Bitmap SydeTecIconSmall
         {
             get { return (System.Drawing.Bitmap)ResourceManager.GetObject("SydeTecIconSmall") ?? new System.Drawing.Bitmap(16, 16); }
