@@ -181,7 +181,7 @@ namespace OutlookHost
                 case "select":
                     MAPIFolder folder = Folder(args[1]);
                     object[] items = args.Skip(2).Select(n => Item(folder, n)).ToArray();
-                    ((StandInExplorer)App.ActiveExplorer()).Select(items);
+                    App.ActiveExplorer().Select(items);
                     return "selected: " + string.Join("; ", items.Select(i => ((MailItem)i).Subject));
                 case "click":
                     Loader.TakeInvalidated();
