@@ -95,14 +95,14 @@ namespace SolraTor.Tests
         public void SignatureVerifiesForItsBodyOnly()
         {
             string a = Known()[0], b = Known()[1];
-            string mailPath, so;
+            string mailPath, copy;
 
             var path = client.SignMessage("Signed", b, a, a, "Line one\r\nLine two\r\n", out mailPath);
             Assert.EndsWith(".sig.omf", path);
             var sig = File.ReadAllBytes(path);
-            Assert.True(client.VerifySignedMessage(b, a, "Line one\nLine two", sig, out so));
-            Assert.False(client.VerifySignedMessage(b, a, "Line one\nLine 2", sig, out so));
-            Assert.False(client.VerifySignedMessage(b, b, "Line one\nLine two", sig, out so));
+            Assert.True(client.VerifySignedMessage(b, a, "Line one\nLine two", sig, out copy));
+            Assert.False(client.VerifySignedMessage(b, a, "Line one\nLine 2", sig, out copy));
+            Assert.False(client.VerifySignedMessage(b, b, "Line one\nLine two", sig, out copy));
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace SolraTor.Tests
     public partial class JobTests
     {
         [Fact]
-        public void Job14_OptionsSignsAnAccountInAndStoresItsSettings()
+        public void OptionsSignsAnAccountInAndStoresItsSettings()
         {
             bool footer = ConfigHandler.DoFooter, warn = ConfigHandler.GetEmailWarn();
             AuthenticateSenderEnum action = ConfigHandler.UntrustedAction;
@@ -61,7 +61,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job15_NewAccountIsConfirmedByItsMail()
+        public void NewAccountIsConfirmedByItsMail()
         {
             // A confirmation left from an earlier request arrives first: its code is no longer valid.
             string stale = Path.Combine(svc.Root, "stale.eml");

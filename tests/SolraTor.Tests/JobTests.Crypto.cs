@@ -54,7 +54,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job05_SendEncryptedSendsTheNoticeWithEncryptedAndSignedFiles()
+        public void SendEncryptedSendsTheNoticeWithEncryptedAndSignedFiles()
         {
             string subject = Unique("Encrypted");
             SendEncrypted(Bob, subject, true);
@@ -74,7 +74,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job06_SentCopyOfEncryptedMailIsReadable()
+        public void SentCopyOfEncryptedMailIsReadable()
         {
             // Erin is set up after the add-in started.
             ConfigHandler.SetActive(Erin, true);
@@ -95,7 +95,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job03_EncryptedMailIsDecryptedOnArrival()
+        public void EncryptedMailIsDecryptedOnArrival()
         {
             string subject = Unique("Decrypt on");
             SendEncrypted(Bob, subject);
@@ -115,7 +115,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job10_DecryptNowDecryptsMailReceivedWithDecryptOff()
+        public void DecryptNowDecryptsMailReceivedWithDecryptOff()
         {
             bool decrypt = ConfigHandler.DoDecrypt;
             try
@@ -142,7 +142,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job04_ValidSignatureMarksMailSignedTamperedDoesNot()
+        public void ValidSignatureMarksMailSignedTamperedDoesNot()
         {
             string subject = Unique("Signed");
             SendEncrypted(Carol + ";" + Bob, subject, true, "<html><body><p>The <b>signed</b> body</p></body></html>");
@@ -190,7 +190,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job11_TogglesChangeSettingsAndSigningMarksTheDraft()
+        public void TogglesChangeSettingsAndSigningMarksTheDraft()
         {
             bool encrypt = ConfigHandler.DoEncrypt, decrypt = ConfigHandler.DoDecrypt;
             try

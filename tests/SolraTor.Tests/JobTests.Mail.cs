@@ -33,7 +33,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job02_MailWithAWrongOrMissingKeyIsMovedToUntrusted()
+        public void MailWithAWrongOrMissingKeyIsMovedToUntrusted()
         {
             string wrong = Unique("Wrong key"), missing = Unique("No key");
             Deliver(Alice, Bob, wrong, "X-om-authkey: not-a-key\r\n");
@@ -49,7 +49,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job02_MailFromAnUnregisteredSenderLosesItsLabel()
+        public void MailFromAnUnregisteredSenderLosesItsLabel()
         {
             string carol = Unique("From Carol"), stranger = Unique("From a stranger");
             Run("compose " + Carol + " " + Bob + " \"" + carol + "\" hi");
@@ -79,7 +79,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job02_WithTheServiceDownMailAwaitsAndIsRetried()
+        public void WithTheServiceDownMailAwaitsAndIsRetried()
         {
             string gone = Unique("Deleted while queued"), subject = Unique("Service down");
             Run("compose " + Alice + " " + Bob + " \"" + gone + "\" hi");
@@ -105,12 +105,12 @@ namespace SolraTor.Tests
                 svc.Start();
             }
             // Retried until the service answers; past 10 tries the queue lets it go and the
-            // background rescan (bw, pumped every 60 s) queues it again.
+            // background rescan (FolderScanThread, pumped every 60 s) queues it again.
             WaitFor(() => mail.Categories == "xx, Trusted", 90);
         }
 
         [Fact]
-        public void Job02_MailVerifiedByAProxyIsLabelledFromItsHeaders()
+        public void MailVerifiedByAProxyIsLabelledFromItsHeaders()
         {
             // Stamped verified by a proxy mail server, while the account's proxy action is off.
             string stamped = Unique("Stamped by the server");
@@ -159,7 +159,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job07_SentMailIsStampedAndItsRecipientsReported()
+        public void SentMailIsStampedAndItsRecipientsReported()
         {
             // Reports wait while the service counts as down (a test may have stopped it): a verified
             // mail marks it up again.
@@ -176,7 +176,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job12_VerifyQueuesTheSelectedMails()
+        public void VerifyQueuesTheSelectedMails()
         {
             string one = Unique("Verify one"), two = Unique("Verify two");
             Run("compose " + Alice + " " + Erin + ";" + Bob + " \"" + one + "\" hi");
@@ -217,7 +217,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job17_AddingAnAccountInProxyModeRunsTheProxyTest()
+        public void AddingAnAccountInProxyModeRunsTheProxyTest()
         {
             var creds = ConfigHandler.GetCredentials(Erin);
             string key = ConfigHandler.RegPath + @"\" + Erin;

@@ -45,7 +45,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job08_InviteGoesToTheSelectedSender()
+        public void InviteGoesToTheSelectedSender()
         {
             var text = Unique("Carol, come along.");
             try
@@ -89,7 +89,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job08_PastTheLimitTheUserIsToldWhoWasNotInvited()
+        public void PastTheLimitTheUserIsToldWhoWasNotInvited()
         {
             int invites = 0, stored = ConfigHandler.GetInvitesRemaining(Alice);
             EditState(s => { var u = s.Users.Single(x => x.Email == Alice); invites = u.Invites; u.Invites = 1; });
@@ -125,7 +125,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job09_BlackAndWhiteListRateTheNextMail()
+        public void BlackAndWhiteListRateTheNextMail()
         {
             var lists = ReadState().Users.Single(u => u.Email == Bob);
             try
@@ -157,7 +157,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job13_CountryNamesWhereALabelledMailCameFrom()
+        public void CountryNamesWhereALabelledMailCameFrom()
         {
             var subject = Unique("Hallo");
             var eml = Path.Combine(svc.Root, subject.Replace(' ', '-') + ".eml");
@@ -181,7 +181,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job16_UntrustedMailAsksBeforeOpening()
+        public void UntrustedMailAsksBeforeOpening()
         {
             var action = ConfigHandler.UntrustedAction;
             ConfigHandler.UntrustedAction = AuthenticateSenderEnum.NoAction;
@@ -210,7 +210,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job16_UnverifiedMailWarnsUntilToldNotTo_AndItsSenderCanBeInvited()
+        public void UnverifiedMailWarnsUntilToldNotTo_AndItsSenderCanBeInvited()
         {
             svc.Stop();
             try
@@ -239,7 +239,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job18_ANewerVersionOnTheServiceShowsTheUpdateForm()
+        public void ANewerVersionOnTheServiceShowsTheUpdateForm()
         {
             Assert.Contains("no dialogs", StartAnother("1.0.0.0"));
             Assert.Contains("http://register.sydetec.example/v2/", StartAnother("1.0.1"));
@@ -283,7 +283,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job19_FolderInfoAndContextType()
+        public void FolderInfoAndContextType()
         {
             var mail = Send(Alice, Bob, Unique("Info"));
             WaitFor(() => mail.Categories == "xx, Trusted");

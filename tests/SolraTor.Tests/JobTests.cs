@@ -77,7 +77,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job01_StartLoadsTheAddInAndItsRibbon()
+        public void StartLoadsTheAddInAndItsRibbon()
         {
             Assert.Contains("add-in SolraTor.ThisAddIn", host.Startup);
             string ribbon = Run("ribbon");
@@ -87,7 +87,7 @@ namespace SolraTor.Tests
         }
 
         [Fact]
-        public void Job02_MailFromAnActiveSenderIsVerifiedTrusted()
+        public void MailFromAnActiveSenderIsVerifiedTrusted()
         {
             var mail = Send(Alice, Bob, Unique("Trusted"));
             WaitFor(() => mail.Categories == "xx, Trusted");
