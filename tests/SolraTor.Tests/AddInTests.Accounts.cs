@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SolraTor.Tests
 {
-    public partial class JobTests
+    public partial class AddInTests
     {
         [Fact]
         public void OptionsSignsAnAccountInAndStoresItsSettings()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SolraTor.Tests
 {
-    public partial class JobTests
+    public partial class AddInTests
     {
         /// <summary>Puts a hand-written mail for an address into the drop (a remote sender).</summary>
         private void Deliver(string from, string to, string subject, string headers = "")

@@ -10,9 +10,9 @@ using Exception = System.Exception;
 
 namespace SolraTor.Tests
 {
-    /// <summary>The add-in's jobs, run through the start (OutlookHost) with the service stand-in.</summary>
+    /// <summary>The add-in, run through the start (OutlookHost) with the service stand-in.</summary>
     [Collection("Service")]
-    public partial class JobTests
+    public partial class AddInTests
     {
         private const string Headers = "http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-C000-000000000046}/";
         private const string Alice = ServiceFixture.Alice, Bob = ServiceFixture.Bob, Carol = ServiceFixture.Carol,
@@ -20,7 +20,7 @@ namespace SolraTor.Tests
         private readonly ServiceFixture svc;
         private readonly OutlookHost.Host host;
 
-        public JobTests(ServiceFixture svc)
+        public AddInTests(ServiceFixture svc)
         {
             this.svc = svc;
             host = svc.Host;

@@ -12,7 +12,7 @@ using State = OathMailServer::OathMailServer.State;
 
 namespace SolraTor.Tests
 {
-    public partial class JobTests
+    public partial class AddInTests
     {
         private int Index(string folder, string subject)
         {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SolraTor.Tests
 {
-    public partial class JobTests
+    public partial class AddInTests
     {
         private const string Secret = "The secret body";
 
