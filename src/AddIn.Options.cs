@@ -128,7 +128,7 @@ namespace SolraTor
             // Refreshes the cached credentials for the currently shown account from configuration
             // before anything is written, so the entry for gblEmail reflects what is stored now
             // rather than what was loaded with the list.
-            comboBox1_SelectedIndexChanged(this, EventArgs.Empty);
+            RefreshSelectedEmail(this, EventArgs.Empty);
             foreach (var email in _hash.Keys)
             {
                 string f = email;
@@ -185,7 +185,7 @@ namespace SolraTor
             this.Close();
         }
 
-        private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        private void RefreshSelectedEmail(object sender, EventArgs e)
         {
             string em = gblEmail;
             string[] credentials = new string[]{ConfigHandler.GetAccessToken(em), ConfigHandler.GetAccessSecret(em)};
@@ -309,8 +309,8 @@ namespace SolraTor
                 {
                     Globals.ThisAddIn.SendProxyEmailTest(Globals.ThisAddIn.Application.Session.Accounts[accountName]);
                 };
-                System.Threading.Thread autopT = new System.Threading.Thread(ts);
-                autopT.Start();
+                System.Threading.Thread proxyTestThread = new System.Threading.Thread(ts);
+                proxyTestThread.Start();
             }
             ConfigHandler.SetActive(currentAccount, true);
             RefreshEmails();

@@ -438,11 +438,11 @@ namespace SolraTor
                                     // breaks.
                                     var lines = enc_message.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
                                     var lineDivs = string.Join(htmlp, lines.Select(x => ("<div style='margin: 1px 0px 1px 0px; padding: 0px;'>" + x + "</div>")).ToArray());
-                                    var http_temp = "<!DOCTYPE html>\n<html>\n";
-                                    http_temp += "\n<body style='overflow:hidden'>\n";
-                                    http_temp += "<div style='background-color: rgba(200,200,200,0.5); margin: 5px; padding: 0px; border-top: 1px solid #CCCCCC; border-bottom: 1px solid #CCCCCC; font-family: Calibri, sans-serif;'>" + lineDivs + "</div>";
-                                    http_temp += "\n</body>\n</html>";
-                                    mail.HTMLBody = http_temp;
+                                    var html_temp = "<!DOCTYPE html>\n<html>\n";
+                                    html_temp += "\n<body style='overflow:hidden'>\n";
+                                    html_temp += "<div style='background-color: rgba(200,200,200,0.5); margin: 5px; padding: 0px; border-top: 1px solid #CCCCCC; border-bottom: 1px solid #CCCCCC; font-family: Calibri, sans-serif;'>" + lineDivs + "</div>";
+                                    html_temp += "\n</body>\n</html>";
+                                    mail.HTMLBody = html_temp;
                                     break;
                                 case OlBodyFormat.olFormatUnspecified:
                                 case OlBodyFormat.olFormatRichText:

@@ -644,15 +644,15 @@ namespace SolraTor
 
             RecFolderAdd((Outlook.Folder)acct.DeliveryStore.GetRootFolder(), exclusions);
 
-            List<string> exclServers = new List<string>();
-            if (!folderExcludes.TryGetValue(GetSMTPAddress(acct), out exclServers))
+            List<string> storedExclusions = new List<string>();
+            if (!folderExcludes.TryGetValue(GetSMTPAddress(acct), out storedExclusions))
             {
                 folderExcludes.Add(GetSMTPAddress(acct), exclusions);
             }
             else
             {
-                exclServers.AddRange(exclusions);
-                folderExcludes[GetSMTPAddress(acct)] = exclServers;
+                storedExclusions.AddRange(exclusions);
+                folderExcludes[GetSMTPAddress(acct)] = storedExclusions;
             }
         }
 
